@@ -39,7 +39,7 @@ namespace DorraVexBusinessObjects.Persistence
         /// Gets the collection of all output types that exits in the operational data database.
         /// </summary>
         /// <returns>A Collection of Type 'OutputType'.</returns>
-        public ICollection<OutputType> GetAllOutputTypes()
+        public IList<OutputType> GetAllOutputTypes()
         {
             ICriteria c = this._session.CreateCriteria(typeof(OutputType));
             // Groups output types by class first, then by configured position, then by name.

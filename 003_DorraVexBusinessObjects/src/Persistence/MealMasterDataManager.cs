@@ -30,6 +30,12 @@ namespace DorraVexBusinessObjects.Persistence
         }
 
 
+        public ICollection<MealLabel> GetAllMealLabels()
+        {
+            return GetAllMealLabels(null);
+        }
+
+
         public ICollection<MealLabel> GetAllMealLabels(MealType mealType)
         {
             ICriteria criteria = _session.CreateCriteria(typeof(MealLabel));
@@ -163,7 +169,7 @@ namespace DorraVexBusinessObjects.Persistence
         }
 
 
-        public ICollection<MealComponent> GetMealComponentsByDay(DateTime day, ICollection mealTypes)
+        public ICollection<MealComponent> GetMealComponentsByDay(DateTime day, ICollection<MealType> mealTypes)
         {
             ICriteria criteria = _session.CreateCriteria(typeof(MealComponent));
 
@@ -171,7 +177,7 @@ namespace DorraVexBusinessObjects.Persistence
                 .CreateAlias("meal.MealLabel", "mealLabel")
                 .CreateAlias("DishCalculation", "dishCalculation")
                 .CreateAlias("dishCalculation.DishCategory", "dishCategory")
-                .Add(Restrictions.In("mealLabel.MealType", mealTypes))
+                .Add(Restrictions.In("mealLabel.MealType", new List<MealType>(mealTypes)))
                 .Add(Restrictions.Eq("meal.Date", day));
             criteria.AddOrder(Order.Asc("dishCategory.Name"));
             criteria.AddOrder(Order.Asc("dishCalculation.Id"));
