@@ -1,11 +1,14 @@
 using NHibernate;
 using NHibernate.Cfg;
+using NHibernate.Tool.hbm2ddl;
+using DorraVexBusinessObjects.Utils;
 
 namespace DorraVexBusinessObjects.Persistence
 {
     public class NHibernateHelper
     {
         private static ISessionFactory _sessionFactory;
+        private static Configuration _configuration;
 
 
         private static ISessionFactory SessionFactory
@@ -31,6 +34,7 @@ namespace DorraVexBusinessObjects.Persistence
                     cfg.AddAssembly("DorraVexBusinessObjects");
 
                     _sessionFactory = cfg.BuildSessionFactory();
+                    _configuration = cfg;
                 }
                 return _sessionFactory;
             }
@@ -39,6 +43,31 @@ namespace DorraVexBusinessObjects.Persistence
         public static ISession OpenSession()
         {
             return SessionFactory.OpenSession();
+        }
+
+        /// <summary>
+        /// Brings the installation database to the current mappings: drops the tables of older
+        /// versions, then adds what is missing. Throws on any error.
+        /// </summary>
+        public static void UpdateDatabaseSchema()
+        {
+            PersistenceManager.DATABASE_BASE_PATH = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+
+            using (ISession session = SessionFactory.OpenSession())
+            {
+                NHibernate.Dialect.Dialect dialect = NHibernate.Dialect.Dialect.GetDialect(_configuration.Properties);
+                foreach (string table in DbSetupInformation.GetDbTablesToBeDroppedFromOlderVersions())
+                {
+                    session.CreateSQLQuery(dialect.GetDropTableString(table)).ExecuteUpdate();
+                }
+            }
+
+            SchemaUpdate schemaUpdate = new SchemaUpdate(_configuration);
+            schemaUpdate.Execute(false, true);
+            if (schemaUpdate.Exceptions.Count > 0)
+            {
+                throw schemaUpdate.Exceptions[0];
+            }
         }
     }
 }
