@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using DorraVexBusinessObjects.Domain;
 using DorraVexBusinessObjects.Persistence;

@@ -1,6 +1,5 @@
 using System;
 
-using DorraVexBusinessObjects.PO;
 using DorraVexBusinessObjects.Persistence;
 
 namespace DorraVex.Screens

@@ -9,7 +9,6 @@ using DorraVex.UIControls;
 
 using DorraVexBusinessObjects;
 using DorraVexBusinessObjects.Domain;
-using DorraVexBusinessObjects.Domain.Decisions;
 using DorraVexBusinessObjects.Persistence;
 using NHibernate;
 

@@ -47,7 +47,7 @@ namespace DorraVex.Screens
         {
             if (!layoutIsUpToDate)
             {
-                PersistenceManager pm = ((DorraVexApplication)App.Current).PersistenceManager;
+                PersistenceManager pm = ((DorraVexApplication)Application.Current).PersistenceManager;
                 initializeSuppliers(pm);
                 setAccessMode(ACCESS_MODE_NEW);
                 layoutIsUpToDate = true;
@@ -56,7 +56,7 @@ namespace DorraVex.Screens
 
         private void EntitiesListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            PersistenceManager pm = ((DorraVexApplication)App.Current).PersistenceManager;
+            PersistenceManager pm = ((DorraVexApplication)Application.Current).PersistenceManager;
 
             if (EntitiesListBox.SelectedValue != null)
             {
@@ -119,7 +119,7 @@ namespace DorraVex.Screens
 
             bool hasChanged = false;
             bool hasBeenSaved = false;
-            PersistenceManager pm = ((DorraVexApplication)App.Current).PersistenceManager;
+            PersistenceManager pm = ((DorraVexApplication)Application.Current).PersistenceManager;
 
             try
             {
@@ -236,7 +236,7 @@ namespace DorraVex.Screens
             if (hasChanged || (hasBeenSaved && getAccessMode() == ACCESS_MODE_NEW))
             {
                 this.refreshEntitiesList();
-                ((DorraVexApplication)App.Current).notifyArticleMasterDataChanged("Suppliers");
+                ((DorraVexApplication)Application.Current).notifyArticleMasterDataChanged("Suppliers");
             }
 
             // After adding, the form is emptied for the next entry; after updating, the edited
@@ -268,7 +268,7 @@ namespace DorraVex.Screens
                 // int.Parse throws if the hidden Id box is empty or not a number; the check above
                 // only tests for null, not empty text.
                 int suppId = int.Parse(this.IdTextBox.Text);
-                PersistenceManager pm = ((DorraVexApplication)App.Current).PersistenceManager;
+                PersistenceManager pm = ((DorraVexApplication)Application.Current).PersistenceManager;
                 pm.BeginTransaction();
                 try
                 {
@@ -319,7 +319,7 @@ namespace DorraVex.Screens
                 // Runs after success and after a failed delete: the form returns to NEW mode and
                 // the list is reloaded either way.
                 this.setAccessMode(ACCESS_MODE_NEW);
-                ((DorraVexApplication)App.Current).notifyArticleMasterDataChanged("Suppliers");
+                ((DorraVexApplication)Application.Current).notifyArticleMasterDataChanged("Suppliers");
                 this.loadEntitiesList();
             }
 
@@ -327,7 +327,7 @@ namespace DorraVex.Screens
 
         private void loadEntitiesList()
         {
-            PersistenceManager pm = ((DorraVexApplication)App.Current).PersistenceManager;
+            PersistenceManager pm = ((DorraVexApplication)Application.Current).PersistenceManager;
             ArticleMasterDataManager amdManager = pm.GetArticleMasterDataManager();
             ICollection<Supplier> suppliers = null;
 

@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using DorraVexBusinessObjects.Domain;
 using DorraVexBusinessObjects.Persistence;
 using System.Globalization;
-using DorraVexBusinessObjects.Helper;
 using DorraVex.UIControls;
 
 namespace DorraVex.Screens

@@ -756,21 +756,21 @@ namespace DorraVex.Screens
 
                   foreach (MealType mealType in mealTypes)
                   {
-                     string portionSizeKey1 = mealType.Name + "_PS1";
-                     string portionSizeKey2 = mealType.Name + "_PS2";
+                     string mealTypeKey1 = mealType.Name + "_PS1";
+                     string mealTypeKey2 = mealType.Name + "_PS2";
                      string qtyPS1;
                      string qtyPS2;
 
                      // Meal types without a component in this dish show 0 rather than an empty
                      // cell.
-                     if (mealTypesSums.ContainsKey(portionSizeKey1) == false)
+                     if (mealTypesSums.ContainsKey(mealTypeKey1) == false)
                      {
                         qtyPS1 = "0";
                      }
 
                      else
                      {
-                        qtyPS1 = mealTypesSums[portionSizeKey1].ToString() ?? "";
+                        qtyPS1 = mealTypesSums[mealTypeKey1].ToString() ?? "";
                      }
 
                      tbDishCalculation = this.getTextBlock(qtyPS1, "TableContentFieldFlexible");
@@ -778,14 +778,14 @@ namespace DorraVex.Screens
                      tbDishCalculation.TextAlignment = TextAlignment.Right;
                      spDishCalculation.Children.Add(tbDishCalculation);
 
-                     if (mealTypesSums.ContainsKey(portionSizeKey2) == false)
+                     if (mealTypesSums.ContainsKey(mealTypeKey2) == false)
                      {
                         qtyPS2 = "0";
                      }
 
                      else
                      {
-                        qtyPS2 = mealTypesSums[portionSizeKey2].ToString() ?? "";
+                        qtyPS2 = mealTypesSums[mealTypeKey2].ToString() ?? "";
                      }
 
                      tbDishCalculation = this.getTextBlock(qtyPS2, "TableContentFieldFlexible");

@@ -4,8 +4,6 @@ namespace DorraVex.Screens
     using System.ComponentModel;
     using System.Windows;
     using System.Windows.Controls;
-    using DorraVex.Error;
-    using DorraVex.Database.Domain;
     using DorraVex.Screens;
     public class TemporaryCriticalSubstanceAssignment : INotifyPropertyChanged
     {

@@ -6,9 +6,7 @@ using System.ComponentModel;
 
 
 using DorraVexBusinessObjects.Persistence;
-using DorraVexBusinessObjects.PO;
 using DorraVex.Screens;
-using DorraVex.Dialog;
 
 using DorraVex.ImportExport; 
 

@@ -4,9 +4,7 @@ using System.ComponentModel;
 
 
 using DorraVexBusinessObjects.Persistence;
-using DorraVexBusinessObjects.PO;
 using DorraVex.Screens;
-using DorraVex.Dialog;
 
 using DorraVex.ImportExport;
 

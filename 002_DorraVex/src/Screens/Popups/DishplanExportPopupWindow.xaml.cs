@@ -7,9 +7,7 @@ using Microsoft.Win32;
 
 
 using DorraVexBusinessObjects.Persistence;
-using DorraVexBusinessObjects.PO;
 using DorraVex.Screens;
-using DorraVex.Dialog;
 
 using DorraVex.ImportExport;
 

@@ -10,7 +10,6 @@ using DorraVex.Utils;
 using DorraVexBusinessObjects.Domain;
 using DorraVexBusinessObjects.Persistence;
 using System.ComponentModel;
-using DorraVex.Screens.Popups.Loading;
 using VisualPrint;
 using System.Windows.Threading;
 using System.Threading;

@@ -4,12 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Collections;
 using System.Printing;
-using VisualPrint.Manager.Composition;
-using VisualPrint.Manager.Composition.Layout;
-using VisualPrint.Model.Layout;
-using DorraVexBusinessObjects.BusinessObjects;
 using DorraVexBusinessObjects.Domain;
-using DorraVexBusinessObjects.Reports;
 
 namespace DorraVex.Screens.Popups
 {
