@@ -3,7 +3,6 @@ using System.Windows;
 using DorraVexBusinessObjects.Domain;
 using DorraVexBusinessObjects.Persistence;
 using System.Diagnostics;
-using DorraVex.Helpers;
 using DorraVex.Screens;
 
 namespace DorraVex
@@ -138,6 +137,11 @@ namespace DorraVex
         private bool _contentLoaded;
 
 
+        public static new DorraVexApplication Current
+        {
+            get { return (DorraVexApplication)Application.Current; }
+        }
+
         public PersistenceManager PersistenceManager
         {
             get { return _PersistenceManager; }
@@ -240,11 +244,13 @@ namespace DorraVex
         {
             if (TabItemCalculationArticles != null) { TabItemCalculationArticles.refreshMasterData(part); }
             if (TabItemCalculationDishes != null) { TabItemCalculationDishes.refreshMasterData(part); }
+            if (TabItemCalculationMeals != null) { TabItemCalculationMeals.refreshMasterData(part); }
             if (TabItemCalculationDishRepetitionRules != null) { TabItemCalculationDishRepetitionRules.refreshMasterData(part); }
             if (TabItemCalculationCriticalSubstances != null) { TabItemCalculationCriticalSubstances.refreshMasterData(part); }
             if (PropertiesMealLabels != null) { PropertiesMealLabels.refreshMasterData(part); }
             if (PropertiesMealTypes != null) { PropertiesMealTypes.refreshMasterData(part); }
             if (TabItemDishplanMain != null) { TabItemDishplanMain.refreshMasterData(part); }
+            if (TabItemDishplanStatistics != null) { TabItemDishplanStatistics.refreshMasterData(part); }
             if (TabItemProductionMain != null) { TabItemProductionMain.refreshMasterData(part); }
             if (TabItemPurchaseMain != null) { TabItemPurchaseMain.refreshMasterData(part); }
             if (TabItemPurchaseListSupplier != null) { TabItemPurchaseListSupplier.refreshMasterData(part); }
