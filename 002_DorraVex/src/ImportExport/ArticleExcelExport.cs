@@ -403,7 +403,7 @@ namespace DorraVex.ImportExport
             {
                 int a1 = SelectedArticleAttributes.Count;
                 int b1 = criticalSubstances.Count;
-                for (int i = a1; i < ( a1 + b1 - 1 ); ++i)
+                for (int i = a1; i < ( a1 + b1 ); ++i)
                 {
                     ws.Cells[1, i].ColumnWidth = 10;
                 }

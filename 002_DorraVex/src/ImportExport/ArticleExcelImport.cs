@@ -345,9 +345,9 @@ namespace DorraVex.ImportExport
 			}
 			ArticleMasterDataManager am = pm.GetArticleMasterDataManager();
 
-			// Starts Excel by its COM class id. If Excel is not registered, CreateInstance throws
+			// Starts Excel through its COM class. If Excel is not registered, creating it throws
 			// before the null check below is reached.
-			var convertedApp = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+			var convertedApp = new Microsoft.Office.Interop.Excel.Application();
 			Microsoft.Office.Interop.Excel.Application excelApp = (Microsoft.Office.Interop.Excel.Application)convertedApp;
 
 			if (excelApp == null)

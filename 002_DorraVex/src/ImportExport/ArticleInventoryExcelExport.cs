@@ -73,7 +73,7 @@ namespace DorraVex.ImportExport
             objWorksheet.Cells[1, colIndex++].Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.Blue);
 
             // fat schreiben
-            objWorksheet.Range[(Excel.Range)objWorksheet.Cells[1, 1], (Excel.Range)objWorksheet.Cells[1, --colIndex]].Font.Bold = true;
+            objWorksheet.get_Range((Excel.Range)objWorksheet.Cells[1, 1], (Excel.Range)objWorksheet.Cells[1, --colIndex]).Font.Bold = true;
             
             int row = 2;
             foreach (Article article in articles)
@@ -133,7 +133,7 @@ namespace DorraVex.ImportExport
             // through the last article. With no articles row is 2 and the range is F2:F2, which
             // holds only the header's blank-free neighbor below it and yields zero.
             objWorksheet.Cells[summenRow, 6].Formula = String.Format("=SUM(F2:F{0})", row);
-            objWorksheet.Range[String.Concat("D", summenRow.ToString()), String.Concat("E", summenRow.ToString())].Merge(System.Type.Missing);
+            objWorksheet.get_Range(String.Concat("D", summenRow.ToString()), String.Concat("E", summenRow.ToString())).Merge(System.Type.Missing);
             
 
             // Alle relevanten Spalten automatisch anpassen

@@ -34,9 +34,9 @@ namespace DorraVex.ImportExport
             // Meals are loaded from Monday through Monday + 6 days, one calendar week, and only
             // for the chosen meal type.
             System.Collections.Generic.ICollection<DorraVexBusinessObjects.Domain.Meal> Meals = this.pm.GetMealMasterDataManager().GetMealsByTimespan(d, d.AddDays(6D), CurrentMealType);
-            // Excel is started late-bound from its COM class id. Activator.CreateInstance throws
-            // rather than returning null when Excel is not registered.
-            Microsoft.Office.Interop.Excel.Application excel = ((Microsoft.Office.Interop.Excel.Application) Activator.CreateInstance(System.Type.GetTypeFromCLSID(new System.Guid("00024500-0000-0000-C000-000000000046"))));
+            // Excel is started through its COM class. Creating it throws rather than returning null
+            // when Excel is not registered.
+            Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
             if (excel == null)
             {
                 Console.WriteLine("EXCEL could not be started. Check that your office installation and project references are correct.");
@@ -219,7 +219,7 @@ namespace DorraVex.ImportExport
                     // Characters is 1-based, so the nutrient text starts at header length + 1. For
                     // example, a 20-character header plus a 30-character line gives Characters[21,
                     // 30]. When nothing was appended, the length is 0.
-                    Microsoft.Office.Interop.Excel.Range nutrientsRange = cell.Characters[lengthOfHeader + 1, totalCellLength - lengthOfHeader];
+                    Microsoft.Office.Interop.Excel.Characters nutrientsRange = cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader);
                     nutrientsRange.Font.Size = 8;
                     nutrientsRange.Font.Color = System.Drawing.Color.FromArgb(102, 102, 102);
 
@@ -235,7 +235,7 @@ namespace DorraVex.ImportExport
                     // puts the first code at position 7.
                     int csStartIndex = m.ExportName.Length + 2;
                     int csLength = critcalSubstancesOfDish.Length;
-                    cell.Characters[csStartIndex, csLength].Font.Superscript = true;
+                    cell.get_Characters(csStartIndex, csLength).Font.Superscript = true;
                 }
 
 
@@ -327,7 +327,7 @@ namespace DorraVex.ImportExport
             System.Collections.Generic.ICollection<DorraVexBusinessObjects.Domain.MealLabel> MealLabels = MealDataManager.GetAllMealLabels(CurrentMealType);
             System.DateTime d = DorraVex.Utils.CalendarWeek.GetMondayOfWeekDate(this.CurrentWeek.Week, this.CurrentWeek.Year);
             System.Collections.Generic.ICollection<DorraVexBusinessObjects.Domain.Meal> Meals = this.pm.GetMealMasterDataManager().GetMealsByTimespan(d, d.AddDays(6D), CurrentMealType);
-            Microsoft.Office.Interop.Excel.Application excel = ((Microsoft.Office.Interop.Excel.Application) Activator.CreateInstance(System.Type.GetTypeFromCLSID(new System.Guid("00024500-0000-0000-C000-000000000046"))));
+            Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
             if (excel == null)
             {
                 Console.WriteLine("EXCEL could not be started. Check that your office installation and project references are correct.");
@@ -520,11 +520,11 @@ namespace DorraVex.ImportExport
                 // This runs even without a nutrient line. The length difference is then 0, so the
                 // Characters call covers no text.
                 int totalCellLength = cell.Value.Length;
-                cell.Characters[lengthOfHeader + 1, totalCellLength - lengthOfHeader].Font.Size = 8;
-                cell.Characters[lengthOfHeader + 1, totalCellLength - lengthOfHeader].Font.Color = System.Drawing.Color.FromArgb(102, 102, 102);
+                cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader).Font.Size = 8;
+                cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader).Font.Color = System.Drawing.Color.FromArgb(102, 102, 102);
                 foreach (int[] postNumeralsLocation in postNumerals)
                 {
-                    cell.Characters[postNumeralsLocation[0], postNumeralsLocation[1]].Font.Superscript = true;
+                    cell.get_Characters(postNumeralsLocation[0], postNumeralsLocation[1]).Font.Superscript = true;
                 }
                  
                 cell.WrapText = true;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using DorraVexBusinessObjects.Persistence;
-using DorraVexBusinessObjects.Objects;
+using DorraVexBusinessObjects.Domain;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace DorraVex.ImportExport
@@ -26,6 +28,9 @@ namespace DorraVex.ImportExport
         private static int MAX_MEALS_FOR_EXPORT = 8;
         private static int MAX_MEAL_COMPONENTS_FOR_EXPORT = 12;
 
+        // Stands for every CriticalSubstance.SubstanceType in getCriticalSubstancesText.
+        private static int ALL_SUBSTANCE_TYPES = -1;
+
         public DishplanExcelTemplateExport(PersistenceManager pm, string templateFileName, int year, int week, int CurrentMealTypeId, bool showNutrientValues)
         {
             this.pm = pm;
@@ -33,6 +38,146 @@ namespace DorraVex.ImportExport
             this.CurrentWeek = new Utils.CalendarWeek(year, week);
             this.CurrentMealTypeId = CurrentMealTypeId;
             this.showNutrientValues = showNutrientValues;
+        }
+
+        /// <summary>
+        /// Fills a new workbook made from the template with the week's meals of the meal type and
+        /// shows it. Meal n is the meal of the meal type's n-th label, so "#MEAL-2-TUE-NAME#"
+        /// takes the name of Tuesday's meal of the second label. Placeholders of meals that do not
+        /// exist are cleared at the end.
+        /// </summary>
+        public void exportDishplan()
+        {
+            MealMasterDataManager MealDataManager = pm.GetMealMasterDataManager();
+            MealType CurrentMealType = (MealType)pm.Get(typeof(MealType), CurrentMealTypeId);
+            List<MealLabel> MealLabels = new List<MealLabel>(MealDataManager.GetAllMealLabels(CurrentMealType));
+            DateTime monday = Utils.CalendarWeek.GetMondayOfWeekDate(CurrentWeek.Week, CurrentWeek.Year);
+            ICollection<Meal> Meals = MealDataManager.GetMealsByTimespan(monday, monday.AddDays(6), CurrentMealType);
+
+            Excel.Application excel = new Excel.Application();
+            if (excel == null)
+            {
+                Console.WriteLine("EXCEL could not be started. Check that your office installation and project references are correct.");
+                return;
+            }
+            // A workbook added from the template is a copy, so the template file stays unchanged.
+            Excel.Workbook workbook = excel.Workbooks.Add(templateFileName);
+            Excel.Worksheet worksheet = (Excel.Worksheet)workbook.Worksheets[1];
+            Excel.Range templateRange = worksheet.UsedRange;
+
+            string[] weekDays = { "MON", "TUE", "WED", "THU", "FRI", "SAT", "SUN" };
+            foreach (Meal m in Meals)
+            {
+                int mealNumber = MealLabels.FindIndex(label => label.Id == m.MealLabel.Id) + 1;
+                // The day is counted from the Monday of the week, e.g. "MEAL-1-WED".
+                string placeholderMealPart = "MEAL-" + mealNumber.ToString() + "-" + weekDays[(m.Date.Date - monday).Days];
+                string placeholder = "#" + placeholderMealPart;
+
+                List<CriticalSubstance> CriticalSubstances = m.GetCriticalSubstancesList();
+                CriticalSubstances.Sort(ArticleMasterDataManager.CompareCriticalSubstances);
+                string nutrientText = "";
+                if (showNutrientValues)
+                {
+                    nutrientText = getNutrientText(m.GetCarbonHydrateSize1(), m.GetProteinSize1(), m.GetFatSize1(), m.GetKCalSize1());
+                }
+                string mealName = m.ExportName ?? "";
+
+                this.replaceMeal(placeholder + "#", mealName, getCriticalSubstancesText(CriticalSubstances, ALL_SUBSTANCE_TYPES), nutrientText, templateRange);
+                this.replacePlaceholder(placeholder + "-NAME#", mealName, templateRange);
+                this.replacePlaceholder(placeholder + "-NUTRIENTS#", nutrientText, templateRange);
+
+                MealCategory mealCategory = m.MealLabel.MealCategory;
+                this.replacePlaceholder(placeholder + "-MEALCATEGORY-NAME#", mealCategory != null ? mealCategory.Name ?? "" : "", templateRange);
+                this.replacePlaceholder(placeholder + "-MEALCATEGORY-SHORTNAME#", mealCategory != null ? mealCategory.ShortName ?? "" : "", templateRange);
+
+                this.replacePlaceholder(placeholder + "-COST-PS1#", m.GetPortionSize1Price().ToString("0.00"), templateRange);
+                this.replacePlaceholder(placeholder + "-COST-PS2#", m.GetPortionSize2Price().ToString("0.00"), templateRange);
+
+                // The first component carries the meal's portion counts, as on the dish plan.
+                if (m.MealComponentsList.Count > 0)
+                {
+                    MealComponent firstComponent = m.MealComponentsList.ElementAt(0);
+                    this.replacePlaceholder(placeholder + "-QUANTITY-PS1#", firstComponent.PortionSize1Count.ToString(), templateRange);
+                    this.replacePlaceholder(placeholder + "-QUANTITY-PS2#", firstComponent.PortionSize2Count.ToString(), templateRange);
+                }
+
+                this.replacePlaceholder(placeholder + "-PRICE-PG1-PS1#", m.SalesPricePG1PortionSize1.ToString("0.00"), templateRange);
+                this.replacePlaceholder(placeholder + "-PRICE-PG2-PS1#", m.SalesPricePG2PortionSize1.ToString("0.00"), templateRange);
+                this.replacePlaceholder(placeholder + "-PRICE-PG1-PS2#", m.SalesPricePG1PortionSize2.ToString("0.00"), templateRange);
+                this.replacePlaceholder(placeholder + "-PRICE-PG2-PS2#", m.SalesPricePG2PortionSize2.ToString("0.00"), templateRange);
+
+                this.replacePlaceholder(placeholder + "-CRITICALSUBSTANCES#", getCriticalSubstancesText(CriticalSubstances, ALL_SUBSTANCE_TYPES), templateRange);
+                this.replacePlaceholder(placeholder + "-ADDITIVES#", getCriticalSubstancesText(CriticalSubstances, CriticalSubstance.ADDITIVE_TYPE), templateRange);
+                this.replacePlaceholder(placeholder + "-ALLERGENES#", getCriticalSubstancesText(CriticalSubstances, CriticalSubstance.ALLERGEN_TYPE), templateRange);
+
+                // Nutrient values are rounded to whole grams and kcal, as in the standard export.
+                this.replacePlaceholder(placeholder + "-KH-PS1#", Math.Round(m.GetCarbonHydrateSize1(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-KH-PS2#", Math.Round(m.GetCarbonHydrateSize2(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-PROTEIN-PS1#", Math.Round(m.GetProteinSize1(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-PROTEIN-PS2#", Math.Round(m.GetProteinSize2(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-FAT-PS1#", Math.Round(m.GetFatSize1(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-FAT-PS2#", Math.Round(m.GetFatSize2(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-KCAL-PS1#", Math.Round(m.GetKCalSize1(), 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-KCAL-PS2#", Math.Round(m.GetKCalSize2(), 0).ToString(), templateRange);
+                // 1 kcal = 4.184 kJ
+                this.replacePlaceholder(placeholder + "-KJ-PS1#", Math.Round(m.GetKCalSize1() * 4.184, 0).ToString(), templateRange);
+                this.replacePlaceholder(placeholder + "-KJ-PS2#", Math.Round(m.GetKCalSize2() * 4.184, 0).ToString(), templateRange);
+
+                int componentNumber = 1;
+                foreach (MealComponent mc in m.MealComponentsList)
+                {
+                    List<CriticalSubstance> ComponentCriticalSubstances = mc.DishCalculation.GetCriticalSubstancesList();
+                    ComponentCriticalSubstances.Sort(ArticleMasterDataManager.CompareCriticalSubstances);
+                    string componentNutrientText = "";
+                    if (showNutrientValues)
+                    {
+                        componentNutrientText = getNutrientText(mc.DishCalculation.GetCarbonHydrateSize1(), mc.DishCalculation.GetProteinSize1(), mc.DishCalculation.GetFatSize1(), mc.DishCalculation.GetKCalSize1());
+                    }
+                    this.replaceMealComponent(placeholder + "-COMP-" + componentNumber.ToString() + "#", mc.DishCalculation.GetPrintName(), getCriticalSubstancesText(ComponentCriticalSubstances, ALL_SUBSTANCE_TYPES), templateRange);
+                    this.replacePlaceholder(placeholder + "-COMP-" + componentNumber.ToString() + "-NUTRIENTS#", componentNutrientText, templateRange);
+                    componentNumber++;
+                }
+            }
+
+            // Every placeholder still left belongs to a meal or component that does not exist.
+            removeMealPlaceholders(templateRange);
+
+            // As with the standard export, the workbook is shown to the user and not saved.
+            excel.Visible = true;
+            excel = null;
+        }
+
+        /// <summary>
+        /// The codes of the substances of the given type, or of all types, joined by ", ".
+        /// </summary>
+        private static string getCriticalSubstancesText(List<CriticalSubstance> CriticalSubstances, int substanceType)
+        {
+            string text = "";
+            foreach (CriticalSubstance cs in CriticalSubstances)
+            {
+                if (substanceType == ALL_SUBSTANCE_TYPES || cs.SubstanceType == substanceType)
+                {
+                    if (text.Length > 0)
+                    {
+                        text += ", ";
+                    }
+                    text += cs.IdOrShortName;
+                }
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// The nutrient line of the standard export, "KH:62, EW:25, F:18, kcal:520"; empty when all
+        /// values are 0.
+        /// </summary>
+        private static string getNutrientText(float carbonHydrate, float protein, float fat, float kcal)
+        {
+            if (kcal > 0 || carbonHydrate > 0 || fat > 0 || protein > 0)
+            {
+                return "KH:" + Math.Round(carbonHydrate, 0) + ", EW:" + Math.Round(protein, 0) + ", F:" + Math.Round(fat, 0) + ", kcal:" + Math.Round(kcal, 0);
+            }
+            return "";
         }
 
         /// <summary>

@@ -57,5 +57,12 @@ namespace Microsoft.Office.Interop.Excel
             [DispId(0)]
             get;
         }
+        /// <summary>
+        /// Item is the same edge as the default member, called as a method.
+        /// </summary>
+        [DispId(170)]
+        [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        Border get_Item([In] XlBordersIndex Index);
     }
 }
