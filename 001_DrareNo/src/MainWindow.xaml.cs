@@ -443,8 +443,8 @@ namespace DrareNo
 
                 actualPersistenceManager.Close();
 
-                // Success is marked before the schema update. The rollback paths in step 3 and in
-                // the final check set it back to false.
+                // Success is marked before the schema update. The rollback paths in step 3, any
+                // other error and the final check set it back to false.
                 processCorrectlyFinished = true;
 
                 // 3. Execute schema changes and migration scripts on DorraVex.sdf file
@@ -500,6 +500,7 @@ namespace DrareNo
                 errorMessage = errorDorraVex.Message;
             }
             catch (Exception exception) {
+                processCorrectlyFinished = false;
                 log.Error(exception);
                 errorMessage = @"Es ist ein unbekannter Fehler aufgetreten. Bitte kontaktieren Sie DorraVex und schildern Sie das Problem. Kontaktinformationen finden Sie unter www.support-portal.example";
                 log.Error("Showing error message: '" + errorMessage + "'");
