@@ -280,6 +280,9 @@ namespace DorraVex
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler( AppUnhandledException );
             Application.Current.DispatcherUnhandledException += new System.Windows.Threading.DispatcherUnhandledExceptionEventHandler(AppDispatcherUnhandledException);
 
+            // Verhalten von .NET 4: ein an eine Zahl gebundenes Textfeld (UpdateSourceTrigger=PropertyChanged) behält beim Tippen das Komma ("3," vor "3,50")
+            FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
+
             try
             {
                 PersistenceManager = new PersistenceManager();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using DorraVexBusinessObjects.Domain;
 using DorraVexBusinessObjects.Persistence;
@@ -149,6 +150,44 @@ namespace DorraVex.Tests
             pm.CommitTransaction();
             pm.Clear();
             Assert.Null(meals.GetMealCategoryByName("Stammdatentest Vegetarisch"));
+        }
+
+        [Fact]
+        public void TheChosenLogoIsCopiedIntoTheInstallationAndNamedOnMandatorOneUntilItIsDeleted()
+        {
+            PersistenceManager pm = TestDatabase.Open();
+            string chosenFile = Path.Combine(Path.GetTempPath(), "Stammdatentest-Logo.png");
+            string logoFile = Path.Combine(TestDatabase.InstallationDirectory, Path.GetFileName(chosenFile));
+            File.WriteAllText(chosenFile, "Logo");
+            try
+            {
+                // PropertiesMandator.ChooseLogoButton_Click: the file is copied, its name stored
+                Mandator mandator = (Mandator)pm.Get(typeof(Mandator), 1);
+                File.Copy(chosenFile, logoFile);
+                pm.BeginTransaction();
+                mandator.LogoFilename = Path.GetFileName(chosenFile);
+                pm.Update(mandator);
+                pm.CommitTransaction();
+                pm.Clear();
+                // loadLogo (here and in the main window) finds the file by the stored name
+                mandator = (Mandator)pm.Get(typeof(Mandator), 1);
+                Assert.True(File.Exists(Path.Combine(TestDatabase.InstallationDirectory, mandator.LogoFilename)));
+
+                // PropertiesMandator.DeleteLogoButton_Click
+                File.Delete(Path.Combine(TestDatabase.InstallationDirectory, mandator.LogoFilename));
+                pm.BeginTransaction();
+                mandator.LogoFilename = null;
+                pm.Update(mandator);
+                pm.CommitTransaction();
+                pm.Clear();
+                Assert.Null(((Mandator)pm.Get(typeof(Mandator), 1)).LogoFilename);
+                Assert.False(File.Exists(logoFile));
+            }
+            finally
+            {
+                File.Delete(chosenFile);
+                File.Delete(logoFile);
+            }
         }
     }
 }

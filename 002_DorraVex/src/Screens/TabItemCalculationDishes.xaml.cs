@@ -1120,9 +1120,8 @@ namespace DorraVex.Screens
             tempArticle.ArticleId = newArticle.Id;
             tempArticle.ArticleUnitId = newArticle.Unit.Id;
             tempArticle.ArticleUnitShortName = newArticle.Unit.ShortNameForCalculation;
-            // Unlike the other paths that set the factor, this one takes the unit factor even for
-            // dynamic unit types.
-            tempArticle.CalculationFactor = newArticle.Unit.CalculationFactor;
+            // Dynamic unit types use factor 1, as in the other paths that set the factor.
+            tempArticle.CalculationFactor = newArticle.Unit.UnitType == ArticleMasterDataManager.DYNAMIC_UNIT_TYPE ? 1.0f : newArticle.Unit.CalculationFactor;
             tempArticle.ArticlePrice = newArticle.Price;
 
             // There is always one empty row available after a row receives an article.

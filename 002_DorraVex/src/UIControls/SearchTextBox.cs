@@ -43,9 +43,12 @@ namespace DorraVex.UIControls
             base.OnTextChanged(e);
 
             // Every change searches, an empty text too: the handlers then load the whole list.
+            // Instant searches as soon as the change is done, before any further input, so a
+            // caller that writes the text and then focuses the box (the search popups) finds it
+            // focused.
             if (SearchMode == SearchMode.Instant)
             {
-                RaiseSearchEvent();
+                Dispatcher.BeginInvoke(new Action(RaiseSearchEvent));
             }
             else
             {

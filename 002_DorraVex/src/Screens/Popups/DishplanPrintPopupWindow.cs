@@ -427,6 +427,9 @@ namespace DorraVex.Screens.Popups
 
 			}
 
+            // The seven passes end on the next Monday; the week shown ends on the Sunday before.
+            currentDate = currentDate.AddDays(-1);
+
             // The legend header appears only when there are additives; the panel below is added in
             // any case and stays empty when there are none.
             if (CSList.Count > 0)
