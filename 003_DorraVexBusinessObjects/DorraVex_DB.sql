@@ -1,70 +1,71 @@
 -- The shipped database DorraVex_DB.sdf (an SQLite file): the schema of the mappings in
 -- src/Domain/*.hbm.xml and the rows a fresh installation needs.
+-- Every text column is COLLATE NOCASE, which stubs/Sqlite makes ignore the case of every letter.
 -- make_database.sh makes DorraVex_DB.sdf and DorraVex_DB_Fingerprint.hash from this file.
 
 CREATE TABLE Mandator (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    Street TEXT,
-    Zipcode TEXT,
-    City TEXT,
-    Country TEXT,
-    ContactPerson TEXT,
-    Phone TEXT,
-    Fax TEXT,
-    Email TEXT,
-    LogoFilename TEXT,
-    ProductKey TEXT,
-    ProductNumber TEXT,
-    ReleaseYear TEXT,
-    DateOfInstallation TEXT,
+    Name TEXT COLLATE NOCASE,
+    Street TEXT COLLATE NOCASE,
+    Zipcode TEXT COLLATE NOCASE,
+    City TEXT COLLATE NOCASE,
+    Country TEXT COLLATE NOCASE,
+    ContactPerson TEXT COLLATE NOCASE,
+    Phone TEXT COLLATE NOCASE,
+    Fax TEXT COLLATE NOCASE,
+    Email TEXT COLLATE NOCASE,
+    LogoFilename TEXT COLLATE NOCASE,
+    ProductKey TEXT COLLATE NOCASE,
+    ProductNumber TEXT COLLATE NOCASE,
+    ReleaseYear TEXT COLLATE NOCASE,
+    DateOfInstallation TEXT COLLATE NOCASE,
     StartMonthForStatistics INTEGER
 );
 
 CREATE TABLE Supplier (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    CompanyName TEXT,
-    Street TEXT,
-    Zipcode TEXT,
-    City TEXT,
-    Country TEXT,
-    ContactPerson TEXT,
-    Phone TEXT,
-    Fax TEXT,
-    Email TEXT,
-    Comment TEXT
+    Name TEXT COLLATE NOCASE,
+    CompanyName TEXT COLLATE NOCASE,
+    Street TEXT COLLATE NOCASE,
+    Zipcode TEXT COLLATE NOCASE,
+    City TEXT COLLATE NOCASE,
+    Country TEXT COLLATE NOCASE,
+    ContactPerson TEXT COLLATE NOCASE,
+    Phone TEXT COLLATE NOCASE,
+    Fax TEXT COLLATE NOCASE,
+    Email TEXT COLLATE NOCASE,
+    Comment TEXT COLLATE NOCASE
 );
 
 CREATE TABLE ArticleCategory (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT
+    Name TEXT COLLATE NOCASE
 );
 
 CREATE TABLE ArticleClass (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT
+    Name TEXT COLLATE NOCASE
 );
 
 CREATE TABLE Unit (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    ShortName TEXT,
-    ShortNameForCalculation TEXT,
+    Name TEXT COLLATE NOCASE,
+    ShortName TEXT COLLATE NOCASE,
+    ShortNameForCalculation TEXT COLLATE NOCASE,
     CalculationFactor REAL,
     UnitType INTEGER
 );
 
 CREATE TABLE CriticalSubstance (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
+    Name TEXT COLLATE NOCASE,
     SubstanceType INTEGER,
-    ShortName TEXT
+    ShortName TEXT COLLATE NOCASE
 );
 
 CREATE TABLE Article (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
+    Name TEXT COLLATE NOCASE,
     ArticleCategoryId INTEGER REFERENCES ArticleCategory,
     ArticleClassId INTEGER REFERENCES ArticleClass,
     SupplierId INTEGER REFERENCES Supplier,
@@ -74,12 +75,12 @@ CREATE TABLE Article (
     NutrientProtein REAL,
     NutrientFat REAL,
     Kcal REAL,
-    OrderId TEXT,
-    OrderUnitText TEXT,
+    OrderId TEXT COLLATE NOCASE,
+    OrderUnitText TEXT COLLATE NOCASE,
     ShowInOrderList INTEGER,
     DynamicCalculationFactor REAL,
     PurchaseListPosition INTEGER,
-    TargetQuantityStored TEXT
+    TargetQuantityStored TEXT COLLATE NOCASE
 );
 
 CREATE TABLE Article_X_CriticalSubstance (
@@ -89,27 +90,27 @@ CREATE TABLE Article_X_CriticalSubstance (
 
 CREATE TABLE DishCategory (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT
+    Name TEXT COLLATE NOCASE
 );
 
 CREATE TABLE ReleasingUnit (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    ShortName TEXT,
-    ShortNameForCalculation TEXT,
+    Name TEXT COLLATE NOCASE,
+    ShortName TEXT COLLATE NOCASE,
+    ShortNameForCalculation TEXT COLLATE NOCASE,
     CalculationFactor REAL
 );
 
 CREATE TABLE DishCalculation (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    GastroName TEXT,
+    Name TEXT COLLATE NOCASE,
+    GastroName TEXT COLLATE NOCASE,
     DishCategoryId INTEGER REFERENCES DishCategory,
     ReleasingUnitId INTEGER REFERENCES ReleasingUnit,
     PortionSize1 REAL,
     PortionSize2 REAL,
-    PreparationText TEXT,
-    RegenerationText TEXT,
+    PreparationText TEXT COLLATE NOCASE,
+    RegenerationText TEXT COLLATE NOCASE,
     PortionCount INTEGER,
     RepetitionRuleWeekCount INTEGER,
     RepetitionRuleIsActive INTEGER
@@ -125,7 +126,7 @@ CREATE TABLE DishCalculationArticle (
 
 CREATE TABLE MealTemplate (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT
+    Name TEXT COLLATE NOCASE
 );
 
 CREATE TABLE DishCalculation_X_MealTemplate (
@@ -137,27 +138,27 @@ CREATE TABLE DishCalculation_X_MealTemplate (
 
 CREATE TABLE MealTypeCategory (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT
+    Name TEXT COLLATE NOCASE
 );
 
 CREATE TABLE MealType (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
+    Name TEXT COLLATE NOCASE,
     OrderPosition INTEGER,
-    WeekDaysCode TEXT,
-    DeliveryAddressText TEXT,
+    WeekDaysCode TEXT COLLATE NOCASE,
+    DeliveryAddressText TEXT COLLATE NOCASE,
     MealTypeCategoryId INTEGER REFERENCES MealTypeCategory
 );
 
 CREATE TABLE MealCategory (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    ShortName TEXT
+    Name TEXT COLLATE NOCASE,
+    ShortName TEXT COLLATE NOCASE
 );
 
 CREATE TABLE MealLabel (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
+    Name TEXT COLLATE NOCASE,
     MealTypeId INTEGER REFERENCES MealType,
     MealCategoryId INTEGER REFERENCES MealCategory,
     MealComponentsCount INTEGER,
@@ -173,13 +174,13 @@ CREATE TABLE MealLabel (
 
 CREATE TABLE Meal (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Date TEXT,
+    Date TEXT COLLATE NOCASE,
     MealLabelId INTEGER REFERENCES MealLabel,
     SalesPricePG1PortionSize1 REAL,
     SalesPricePG1PortionSize2 REAL,
     SalesPricePG2PortionSize1 REAL,
     SalesPricePG2PortionSize2 REAL,
-    MealCustomName TEXT
+    MealCustomName TEXT COLLATE NOCASE
 );
 
 CREATE TABLE MealComponent (
@@ -192,7 +193,7 @@ CREATE TABLE MealComponent (
 
 CREATE TABLE OutputType (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
+    Name TEXT COLLATE NOCASE,
     OutputClass INTEGER,
     CostsPerPortion REAL,
     PlannedNumberOfPortions INTEGER,
@@ -202,7 +203,7 @@ CREATE TABLE OutputType (
 
 CREATE TABLE Credit (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Date TEXT,
+    Date TEXT COLLATE NOCASE,
     OutputTypeId INTEGER REFERENCES OutputType,
     OutputCount INTEGER,
     OutputCosts REAL
@@ -210,24 +211,24 @@ CREATE TABLE Credit (
 
 CREATE TABLE InputType (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    ShortName TEXT,
+    Name TEXT COLLATE NOCASE,
+    ShortName TEXT COLLATE NOCASE,
     OrderPosition INTEGER
 );
 
 CREATE TABLE Receipt (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    DeliveryDate TEXT,
+    DeliveryDate TEXT COLLATE NOCASE,
     ReceiptType INTEGER,
     SupplierId INTEGER REFERENCES Supplier,
-    DocumentNumber TEXT,
+    DocumentNumber TEXT COLLATE NOCASE,
     Amount REAL,
     VAT REAL
 );
 
 CREATE TABLE Debit (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Date TEXT,
+    Date TEXT COLLATE NOCASE,
     ReceiptId INTEGER REFERENCES Receipt,
     InputTypeId INTEGER REFERENCES InputType,
     Amount REAL

@@ -175,6 +175,29 @@ namespace DorraVex.Tests
         }
 
         [Fact]
+        public void SearchesAndNameChecksIgnoreTheCaseOfUmlautsAsSqlServerCompactDid()
+        {
+            PersistenceManager pm = TestDatabase.Open();
+            ArticleMasterDataManager articles = pm.GetArticleMasterDataManager();
+            ArticleCategory category = SaveNew(pm, new ArticleCategory() { Name = "Ölsaaten" });
+            Article oil = SaveNewArticle(pm, "Öl", 4.0f, category, 1, ArticleClass.NO_DISHPLAN_CHECK_ARTICLE);
+            Article apples = SaveNewArticle(pm, "Äpfel", 2.0f, category, 1, ArticleClass.NO_DISHPLAN_CHECK_ARTICLE);
+
+            // the search (lower(Name) like ?), the name check of a new article (like ?) and of a category (= ?)
+            Assert.Equal(new[] { "Öl" }, articles.SearchAllArticles("öl", category).Select(x => x.Name));
+            Assert.Equal(new[] { "Äpfel" }, articles.SearchAllArticles("Äpf", category).Select(x => x.Name));
+            Assert.Equal(oil.Id, articles.GetArticleByName("öL").Id);
+            Assert.Equal(category.Id, articles.GetArticleCategoryByName("ölsaaten").Id);
+
+            Assert.True(DeleteArticle(pm, oil.Id));
+            Assert.True(DeleteArticle(pm, apples.Id));
+            pm.BeginTransaction();
+            pm.Delete(pm.Get(typeof(ArticleCategory), category.Id));
+            pm.CommitTransaction();
+            pm.Clear();
+        }
+
+        [Fact]
         public void DishesAreSavedWithTheirIngredientsEditedAndDeletedWithTheirDishPlanUses()
         {
             PersistenceManager pm = TestDatabase.Open();
