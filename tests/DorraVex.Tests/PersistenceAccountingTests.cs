@@ -166,7 +166,8 @@ namespace DorraVex.Tests
             pm.Delete(supp);
             Assert.ThrowsAny<Exception>(() => pm.CommitTransaction());
             pm.RollbackTransaction();
-            pm.Clear();
+            // the supplier is still there, and the next save does not replay the refused delete
+            Assert.Equal("Buchhaltungstest Großhandel", ((Supplier)pm.Get(typeof(Supplier), supplier.Id)).Name);
 
             // AccountingDebits.DeleteButton_Click
             pm.BeginTransaction();

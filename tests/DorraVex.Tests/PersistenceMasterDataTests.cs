@@ -123,7 +123,6 @@ namespace DorraVex.Tests
             pm.Delete(pm.Get(typeof(MealCategory), mealCategory.Id));
             Assert.ThrowsAny<Exception>(() => pm.CommitTransaction());
             pm.RollbackTransaction();
-            pm.Clear();
 
             // PropertiesMealLabels.DeleteButton_Click takes the label's meals with it
             pm.BeginTransaction();

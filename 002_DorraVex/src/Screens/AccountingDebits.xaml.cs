@@ -145,7 +145,9 @@ namespace DorraVex.Screens {
     }
 
     private void CurrentDayDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
-      this.CurrentDay = CurrentDayDatePicker.SelectedDate.Value;
+      if (CurrentDayDatePicker.SelectedDate.HasValue) {
+        this.CurrentDay = CurrentDayDatePicker.SelectedDate.Value;
+      }
     }
 
     private void ModeUpdateRadioButton_Checked(object sender, RoutedEventArgs e) {

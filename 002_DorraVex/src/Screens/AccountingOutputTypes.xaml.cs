@@ -165,7 +165,7 @@ namespace DorraVex.Screens
 
                 if (PositionTextBox.Text != "")
                 {
-                    OutputType.OrderPosition = int.Parse(PositionTextBox.Text);
+                    OutputType.OrderPosition = int.Parse(PositionTextBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CreateSpecificCulture("de-DE"));
                 }
 
                 OutputType checkForExisting = pm.GetAccountingMasterDataManager().GetOutputTypeByName(OutputType.Name);

@@ -9,7 +9,7 @@ namespace DorraVex.UIControls
     /// </summary>
     public static class DorravexStatusMessages
     {
-        public static string SUCCESS = "#FFb5ffe7";
+        public static string SUCCESS = "#FF2E8B57";
 
         /// <summary>
         /// A new animation on every call, because each caller sets its own target on it. It

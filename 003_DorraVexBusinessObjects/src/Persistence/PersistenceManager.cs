@@ -180,6 +180,8 @@ namespace DorraVexBusinessObjects.Persistence
             if (_session != null && _transaction != null)
             {
                 _transaction.Rollback();
+                // the session still holds what the rolled back transaction changed
+                _session.Clear();
             }
         }
 
