@@ -1053,12 +1053,15 @@ namespace DorraVex.Screens
         #endregion
 
         /// <summary>
-        /// A row of the dish grid. DishCalculationId 0 marks an empty row, and only the name raises
-        /// change notifications, so price changes reach the grid only when the list is rebound.
+        /// A row of the dish grid. DishCalculationId 0 marks an empty row.
         /// </summary>
         public class TemporaryDishCalculation : INotifyPropertyChanged
         {
             private string _DishCalculationName;
+
+            private float _DishCalculationPrice1;
+
+            private float _DishCalculationPrice2;
 
             public int Id { get; set; }
 
@@ -1074,9 +1077,25 @@ namespace DorraVex.Screens
                 }
             }
 
-            public float DishCalculationPrice1 { get; set; }
+            public float DishCalculationPrice1
+            {
+                get { return _DishCalculationPrice1; }
+                set
+                {
+                    _DishCalculationPrice1 = value;
+                    NotifyPropertyChanged("DishCalculationPrice1");
+                }
+            }
 
-            public float DishCalculationPrice2 { get; set; }
+            public float DishCalculationPrice2
+            {
+                get { return _DishCalculationPrice2; }
+                set
+                {
+                    _DishCalculationPrice2 = value;
+                    NotifyPropertyChanged("DishCalculationPrice2");
+                }
+            }
 
             public event PropertyChangedEventHandler PropertyChanged;
 

@@ -1268,7 +1268,7 @@ namespace DorraVex.Screens
                             mealInputTextBox.Text = name;  //update case sensitivity
 
                             mealInputTextBox.CaretIndex = mealInputTextBox.Text.Length;
-                            mealInputTextBox.Background = (Brush)new BrushConverter().ConvertFrom(whiteColor);
+                            mealInputTextBox.SetCurrentValue(Control.BackgroundProperty, (Brush)new BrushConverter().ConvertFrom(whiteColor));
 
                             DishplanMealComponent dmc = null;
 
@@ -1318,11 +1318,11 @@ namespace DorraVex.Screens
                             dc = dmdm.GetDishCalculationByName(shortestName);
                             if (dc != null)
                             {
-                                mealInputTextBox.Background = (Brush)new BrushConverter().ConvertFrom(whiteColor);
+                                mealInputTextBox.SetCurrentValue(Control.BackgroundProperty, (Brush)new BrushConverter().ConvertFrom(whiteColor));
                             }
                             else
                             {
-                                mealInputTextBox.Background = (Brush)new BrushConverter().ConvertFrom(greenColor);
+                                mealInputTextBox.SetCurrentValue(Control.BackgroundProperty, (Brush)new BrushConverter().ConvertFrom(greenColor));
                                 showDishCalculationSearchPopup(sender, foundDishCalculations);
                             }
                         }
@@ -1331,13 +1331,13 @@ namespace DorraVex.Screens
                     {
                         DishplanMealComponent d = (DishplanMealComponent)mealInputTextBox.DataContext;
                         clearDishplanMealComponent(d);
-                        mealInputTextBox.Background = (Brush)new BrushConverter().ConvertFrom(redColor);
+                        mealInputTextBox.SetCurrentValue(Control.BackgroundProperty, (Brush)new BrushConverter().ConvertFrom(redColor));
                         hideDishCalculationSearchPopup();
                     }
                 }
                 else
                 {
-                    mealInputTextBox.Background = (Brush)new BrushConverter().ConvertFrom(whiteColor);
+                    mealInputTextBox.SetCurrentValue(Control.BackgroundProperty, (Brush)new BrushConverter().ConvertFrom(whiteColor));
                     hideDishCalculationSearchPopup();
 
                     if (dishplanMealComponent.DishCalculationId > 0)

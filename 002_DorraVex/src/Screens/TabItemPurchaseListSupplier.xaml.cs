@@ -46,8 +46,6 @@ namespace DorraVex.Screens
         {
             DorraVexBusinessObjects.Persistence.PersistenceManager pm = ((DorraVexApplication)Application.Current).PersistenceManager;
 
-			int selectedIndex = this.SuppliersComboBox.SelectedIndex;
-			
 			// A null part reloads all master data; any other name but "Suppliers" is ignored.
 			if (part == null || "Suppliers" == part)
 			{
@@ -57,14 +55,11 @@ namespace DorraVex.Screens
 
 				this.initializeSuppliers();
 				
-				// The old index is restored only if it still fits the new list; otherwise the
-				// first entry is taken, which is the placeholder when there is more than one
+				// The previous supplier is selected again by its id if it is still there; otherwise
+				// the first entry is taken, which is the placeholder when there is more than one
 				// supplier.
-				if (this.SuppliersComboBox.Items.Count > selectedIndex)
-				{
-					this.SuppliersComboBox.SelectedIndex = selectedIndex;
-				}
-				else
+				this.SuppliersComboBox.SelectedValue = this.CurrentSupplierId;
+				if (this.SuppliersComboBox.SelectedIndex == -1)
 				{
 					this.SuppliersComboBox.SelectedIndex = 0;
 					this.CurrentSupplierId = ((Supplier)this.SuppliersComboBox.SelectedItem).Id;

@@ -46,7 +46,7 @@ namespace DorraVex.Screens
         public void refreshMasterData(string part)
         {
             PersistenceManager PM = DorraVexApplication.Current.PersistenceManager;
-            int OldMealTypeIndex = MealTypeComboBox.SelectedIndex;
+            int OldMealTypeId = CurrentMealTypeId;
 
             if (part == null || part == "MealTypes")
             { 
@@ -54,11 +54,12 @@ namespace DorraVex.Screens
                 // rebuilt, because ItemsSource and SelectedIndex changes raise that event.
                 externalRefreshIsRunning = true;
                 this.initializeMealTypes();
-                // The previous index is kept only if it still exists; otherwise the first entry is
-                // selected. The meal type id is not updated in the first branch, because the event
+                // The previous meal type is selected again by its id if it still exists; otherwise
+                // the first entry is selected. The meal type id is set here, because the event
                 // handler is suppressed.
-                if (MealTypeComboBox.Items.Count > OldMealTypeIndex)
-                    MealTypeComboBox.SelectedIndex = OldMealTypeIndex;
+                MealTypeComboBox.SelectedValue = OldMealTypeId;
+                if (MealTypeComboBox.SelectedIndex > -1)
+                    CurrentMealTypeId = OldMealTypeId;
                 else
                 {
                     MealTypeComboBox.SelectedIndex = 0;
@@ -83,15 +84,12 @@ namespace DorraVex.Screens
          * ---------------------------------------------------------- */
         private void initializeMealTypes()
         {
-            int OldMealTypeIndex = MealTypeComboBox.SelectedIndex;
-
             ICollection<MealType> MealTypeList = DorraVexApplication.Current.PersistenceManager.GetMealMasterDataManager().GetAllMealTypes();
             MealTypeComboBox.ItemsSource = MealTypeList;
             MealTypeComboBox.DisplayMemberPath = "Name";
             MealTypeComboBox.SelectedValuePath = "Id";
-            // The combo box is only reset to the first entry when nothing, or the first entry, was
-            // selected; a later selection is kept.
-            if (MealTypeList.Count > 0 && OldMealTypeIndex <= 0)
+            // The first entry is selected; refreshMasterData then selects the previous one again.
+            if (MealTypeList.Count > 0)
             {
                 // An all-meals entry with Id 0 is offered only when there is more than one meal
                 // type. The cast requires the persistence layer to return a List.

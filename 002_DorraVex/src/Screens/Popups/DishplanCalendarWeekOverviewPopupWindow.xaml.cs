@@ -299,7 +299,10 @@ namespace DorraVex.Screens.Popups
                 if (mealType.WeekDaysCode.IndexOf(dayDate.DayOfWeek.ToString().Substring(0, 2)) == -1)
                 {
                     // Tag überspringen
-                    dayDate = dayDate.AddDays(1);
+                    if (y < 7)
+                    {
+                        dayDate = dayDate.AddDays(1);
+                    }
                     continue;
                 }
 
