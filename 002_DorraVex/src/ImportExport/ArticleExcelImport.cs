@@ -376,6 +376,13 @@ namespace DorraVex.ImportExport
 
 			Hashtable attributeColumnTable = new Hashtable();
 			string errorMessage = checkHeaderColumns(articleRange, attributeColumnTable);
+			if (!attributeColumnTable.ContainsKey("Id"))
+			{
+				// The Id column identifies each row, so it is needed even when Id is not selected.
+				int? idColumnIndex = checkHeaderColumn(articleRange, "Lebensmittel-ID");
+				if (idColumnIndex.HasValue) attributeColumnTable.Add("Id", idColumnIndex);
+				else errorMessage = errorMessage != null ? errorMessage + ", " + "Lebensmittel-ID" : "Lebensmittel-ID";
+			}
 
 			Hashtable ColumnTableCriticalSubstances = null;
 			if (SelectedArticleAttributes.Contains("CriticalSubstances"))
