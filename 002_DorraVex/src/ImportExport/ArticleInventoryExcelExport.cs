@@ -128,7 +128,7 @@ namespace DorraVex.ImportExport
 
             // One blank row separates the data from the total row.
             int summenRow = row+1;
-            objWorksheet.Cells[summenRow, 5].Value = "Inventursumme:";
+            objWorksheet.Cells[summenRow, 4].Value = "Inventursumme:";
             // Row is one past the last data row, which is always empty, so the sum covers F2
             // through the last article. With no articles row is 2 and the range is F2:F2, which
             // holds only the header's blank-free neighbor below it and yields zero.
