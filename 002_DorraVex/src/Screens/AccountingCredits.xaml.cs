@@ -316,8 +316,9 @@ namespace DorraVex.Screens
             // The "so far" column covers the first of the month through the day before yesterday.
             // On the 1st or 2nd that end falls before the month start, so it is clamped to the
             // first. For example, on the 2nd, preDay is the 1st and prePreDay would be the last
-            // day of the previous month, so it becomes the 1st. The clamped span then overlaps the
-            // day or the previous day.
+            // day of the previous month, so it becomes the 1st. The clamped span would overlap the
+            // day or the previous day, so the column then shows zero.
+            bool prePreSpanEmpty = prePreDay < firstdayofMonth;
             if (prePreDay < firstdayofMonth)
             {
                 prePreDay = firstdayofMonth;
@@ -393,8 +394,8 @@ namespace DorraVex.Screens
                         target.PreviousCalculatedOutputCosts = preCredit.OutputCount * preCredit.OutputType.CostsPerPortion;
                     }
 
-                    target.PrePreviousCummulatedOutputCosts = accountingMasterDataManager.GetCalculatedCostsByTimespan(firstdayofMonth, prePreDay, outputType); ;
-                    target.PrePreviousCountCummulated = accountingMasterDataManager.GetCummulatedOutputCountByTimespan(firstdayofMonth, prePreDay, outputType);
+                    target.PrePreviousCummulatedOutputCosts = prePreSpanEmpty ? 0 : accountingMasterDataManager.GetCalculatedCostsByTimespan(firstdayofMonth, prePreDay, outputType); ;
+                    target.PrePreviousCountCummulated = prePreSpanEmpty ? 0 : accountingMasterDataManager.GetCummulatedOutputCountByTimespan(firstdayofMonth, prePreDay, outputType);
                     // The month sum spans the whole month through its last day, so it also counts
                     // credits entered for days after the selected one.
                     target.CummulatedOutputCosts = accountingMasterDataManager.GetCalculatedCostsByTimespan(firstdayofMonth, lastdayOfMonth, outputType);
@@ -425,7 +426,7 @@ namespace DorraVex.Screens
                         target.PreviousCalculatedOutputCosts = preCredit.OutputCosts;
                     }
 
-                    target.PrePreviousCummulatedOutputCosts = accountingMasterDataManager.GetCalculatedCostsByTimespan(firstdayofMonth, prePreDay, outputType); ;
+                    target.PrePreviousCummulatedOutputCosts = prePreSpanEmpty ? 0 : accountingMasterDataManager.GetCalculatedCostsByTimespan(firstdayofMonth, prePreDay, outputType); ;
                     target.CummulatedOutputCosts = accountingMasterDataManager.GetCalculatedCostsByTimespan(firstdayofMonth, lastdayOfMonth, outputType);
 
                     TemporaryLibraryOutputsPerCosts.Add(target);
