@@ -137,11 +137,15 @@ namespace DorraVex.Screens {
     }
 
     private void DayFromDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
-      this.CurrentDayFrom = DayFromDatePicker.SelectedDate.Value;
+      if (DayFromDatePicker.SelectedDate.HasValue) {
+        this.CurrentDayFrom = DayFromDatePicker.SelectedDate.Value;
+      }
     }
 
     private void DayUntilDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
-      this.CurrentDayUntil = DayUntilDatePicker.SelectedDate.Value;
+      if (DayUntilDatePicker.SelectedDate.HasValue) {
+        this.CurrentDayUntil = DayUntilDatePicker.SelectedDate.Value;
+      }
     }
 
     private void CurrentDayDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
