@@ -192,8 +192,8 @@ namespace DorraVex.Screens
             // e.g. 29 February in a leap year.
             _periodMonthEnd = _periodMonthEnd.AddMonths(1).AddDays(-1);
             // Counts months inclusive: start month 4 and selected month 6 give 3. A selected month
-            // before the start month yields zero or a negative count.
-            int _monthsPastFromStartMonth = _periodMonthStart.Month - _periodYearStart.Month + 1;
+            // before the start month lies before the period and counts zero.
+            int _monthsPastFromStartMonth = Math.Max(0, _periodMonthStart.Month - _periodYearStart.Month + 1);
 
             // Description period - Create the headers for the statistics elements
             this.YearHeaderDescriptionTextBlock.Text = _monthsBetweenYearStartAndEnd.ToString() + " Monate (" + _monthsBetweenYearStartAndEnd + "/" + _monthsBetweenYearStartAndEnd.ToString() + ")";
@@ -299,7 +299,11 @@ namespace DorraVex.Screens
         /// </summary>
         private void fillTotalBalanceBlock()
         {
-            // Value assumes a date is selected; a cleared date picker would throw here.
+            // Nothing to compute while the date picker is cleared.
+            if (!this.CurrentDayDatePicker.SelectedDate.HasValue)
+            {
+                return;
+            }
             DateTime _currentDay = this.CurrentDayDatePicker.SelectedDate.Value;
             AccountingMasterDataManager _accountingMasterDataManager = ((DorraVexApplication)Application.Current).PersistenceManager.GetAccountingMasterDataManager();
             DateTime _periodYearStart = new DateTime(_currentDay.Year, 1, 1);
