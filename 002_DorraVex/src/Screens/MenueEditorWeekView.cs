@@ -171,7 +171,7 @@ namespace DorraVex.Screens
             set
             {
                 _MealCustomNameVisibility = value;
-                NotifyPropertyChanged("MealCustomName");
+                NotifyPropertyChanged("MealCustomNameVisibility");
             }
         }
 
@@ -357,7 +357,7 @@ namespace DorraVex.Screens
                     if (dishplanMealComponent.DishCalculationId != 0)
                     {
                         DishCalculation sessionBundle = (DishCalculation)dataAccess.Get(typeof(DishCalculation),dishplanMealComponent.DishCalculationId);
-                        if (sessionBundle.DishCalculationArticlesList != null && sessionBundle.DishCalculationArticlesList.Count > 0)
+                        if (sessionBundle != null && sessionBundle.DishCalculationArticlesList != null && sessionBundle.DishCalculationArticlesList.Count > 0)
                         {
                             mealComponentNutrientCarbonHydrate1 += sessionBundle.GetCarbonHydrateSize1();
                             mealComponentNutrientCarbonHydrate2 += sessionBundle.GetCarbonHydrateSize2();
