@@ -133,11 +133,17 @@ namespace DorraVex.Screens.Popups
         }
 
         /// <summary>
-        /// Shared by check and import; it only swaps the panels, and results are shown by the
-        /// Dispatcher calls in DoWork.
+        /// Shared by check and import; it swaps the panels and shows any error thrown in DoWork,
+        /// while results are shown by the Dispatcher calls in DoWork.
         /// </summary>
         private void Button_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                this.ImportButton.IsEnabled = false;
+                this.MessageTextBox.Text = e.Error.Message;
+                this.MessageTextBoxBorder.BorderBrush = Brushes.Red;
+            }
             this.LoadingPanel.Visibility = Visibility.Collapsed;
             this.MainPanel.Visibility = Visibility.Visible;
         }
