@@ -60,6 +60,10 @@ namespace DorraVex.Screens.Popups
         {     
             LoadingPanel.Visibility = System.Windows.Visibility.Hidden;
             MainPanel.Visibility = System.Windows.Visibility.Visible;
+            if (e.Error != null)
+            {
+                MessageBox.Show(this, e.Error.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
