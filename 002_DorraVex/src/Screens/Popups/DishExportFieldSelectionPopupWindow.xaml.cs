@@ -89,6 +89,10 @@ using System.ComponentModel;
         {
             this.LoadingPanel.Visibility = Visibility.Collapsed;
             this.MainPanel.Visibility = Visibility.Visible;
+            if (e.Error != null)
+            {
+                MessageBox.Show(this, e.Error.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void ExportButton_DoWork(object sender, DoWorkEventArgs e)
