@@ -122,6 +122,10 @@ namespace DorraVex.Screens.Popups
         {
             LoadingPanel.Visibility = System.Windows.Visibility.Hidden;
             MainPanel.Visibility = System.Windows.Visibility.Visible;
+            if (e.Error != null)
+            {
+                MessageBox.Show(this, e.Error.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
