@@ -180,6 +180,14 @@ namespace DorraVex.Screens.Popups
 
 			BackgroundWorker loadStartDataByBackgroundWorker = new BackgroundWorker();
 			loadStartDataByBackgroundWorker.DoWork += LoadDishplanOverviewByBackgroundWorker_DoWork;
+			loadStartDataByBackgroundWorker.RunWorkerCompleted += (s, args) =>
+			{
+				if (args.Error != null)
+				{
+					this.hideLoadingPopup();
+					this.activateHeaderControls();
+				}
+			};
 			loadStartDataByBackgroundWorker.RunWorkerAsync();
 		}
 
