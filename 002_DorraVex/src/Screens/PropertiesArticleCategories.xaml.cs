@@ -187,8 +187,9 @@ namespace DorraVex.Screens
                     else
                     {
                         MessageBox.Show("Es ist bereits eine Lebensmittelgruppe mit der Bezeichnung '" + articleCategory.Name + "' vorhanden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        // The return leaves the transaction begun above still open; the list
+                        // The transaction begun above is rolled back before returning; the list
                         // refresh and form clearing at the end of the method are also skipped.
+                        pm.RollbackTransaction();
                         return;
                     }
                 }
@@ -225,6 +226,7 @@ namespace DorraVex.Screens
                         else
                         {
                             MessageBox.Show("Es ist bereits eine andere Lebensmittelgruppe mit der Bezeichnung '" + articleCategory.Name + "' vorhanden. Die Änderung könnte nicht durchgeführt werden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            pm.RollbackTransaction();
                             return;
                         }
                     }
