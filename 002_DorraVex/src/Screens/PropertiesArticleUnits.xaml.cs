@@ -245,6 +245,7 @@ namespace DorraVex.Screens
                                 "Warnung",
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Warning);
+                                pm.RollbackTransaction();
                                 return;
                         }
                     }
@@ -427,7 +428,7 @@ namespace DorraVex.Screens
             else
             {
                 this.CalculationFactorTextBox.IsEnabled = true;
-                this.CalculationFactorTextBox.Text = unit.CalculationFactor.ToString() ?? "";
+                this.CalculationFactorTextBox.Text = unit.CalculationFactor.ToString(System.Globalization.CultureInfo.CreateSpecificCulture("de-DE")) ?? "";
             }
         }
 
