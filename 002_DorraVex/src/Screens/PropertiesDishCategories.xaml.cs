@@ -203,8 +203,9 @@ namespace DorraVex.Screens
 								"Warnung",
 								MessageBoxButton.OK,
 								MessageBoxImage.Warning);
-							// This return leaves the transaction open without a rollback, and the
+							// The transaction is rolled back before this return, and the
 							// refresh and notification below are skipped.
+							pm.RollbackTransaction();
 							return;
 						}
 					}
