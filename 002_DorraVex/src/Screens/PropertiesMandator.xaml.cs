@@ -245,9 +245,12 @@ namespace DorraVex.Screens
 
                     if (System.IO.File.Exists(filenamePath))
                     {
-                        // Copy does not overwrite, so an existing file with the same name in the
-                        // work directory makes this call throw.
-                        System.IO.File.Copy(filenamePath, targetPath);
+                        // An existing file with the same name in the work directory is overwritten;
+                        // a file chosen from the work directory itself is used in place.
+                        if (!String.Equals(System.IO.Path.GetFullPath(filenamePath), System.IO.Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+                        {
+                            System.IO.File.Copy(filenamePath, targetPath, true);
+                        }
 
                         pm.BeginTransaction();
 
