@@ -153,8 +153,9 @@ namespace DorraVex.Screens
                     {
                         MessageBox.Show("Es ist bereits eine Produktionsgruppe mit der Bezeichnung '"
                             + newMealTypeCategory.Name + "' vorhanden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        // Returning here leaves the transaction begun above open, and the list
+                        // The transaction begun above is rolled back before returning, and the list
                         // refresh below is skipped.
+                        pm.RollbackTransaction();
                         return;
                     }
                 }
@@ -193,6 +194,7 @@ namespace DorraVex.Screens
                             MessageBox.Show("Es ist bereits eine andere Produktionsgruppe mit der Bezeichnung '"
                                 + newMealTypeCategory.Name + "' vorhanden. Die Änderung könnte nicht durchgeführt werden.", 
                                 "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            pm.RollbackTransaction();
                             return;
                         }                        
                     }
@@ -200,6 +202,7 @@ namespace DorraVex.Screens
                     {
                         MessageBox.Show("Die Produktionsgruppe mit der Id '" + newMealTypeCategory.Id.ToString()
                             + "' konnte nicht gefunden werden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        pm.RollbackTransaction();
                         return;
                     }
                 }
