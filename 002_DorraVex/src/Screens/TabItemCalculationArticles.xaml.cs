@@ -335,6 +335,7 @@ namespace DorraVex.Screens
                     } else {
                         MessageBox.Show("Es ist bereits ein Lebensmittel mit der Bezeichnung '"
                                     + article.Name + "' vorhanden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        pm.RollbackTransaction();
                         return;
                     }
                 } else if (this.getAccessMode() == this.ACCESS_MODE_UPDATE) {
