@@ -233,8 +233,8 @@ namespace DorraVex.Screens
                     }
                     else
                     {
-                        // This return leaves the transaction open with neither commit nor
-                        // rollback.
+                        // The transaction is rolled back before this return.
+                        pm.RollbackTransaction();
                         MessageBox.Show("Das Lebensmittel mit der Id '" + id + "' konnte nicht gefunden werden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return;
                     }
