@@ -507,6 +507,12 @@ namespace DorraVex.Screens
                                 (DishCalculation)
                                     pm.Get(typeof(DishCalculation), tempDishCalc.DishCalculationId);
 
+                            if (dc == null)
+                            {
+                                clearTemporaryDishCalculation(tempDishCalc);
+                                continue;
+                            }
+
                             tempDishCalc.DishCalculationName = dc.Name;
                             tempDishCalc.DishCalculationPrice1 = dc.GetPortionSize1Price();
                             tempDishCalc.DishCalculationPrice2 = dc.GetPortionSize2Price();
@@ -602,6 +608,12 @@ namespace DorraVex.Screens
                         }
                         else
                         {
+                            var staleDishCalc = searchTextBox.DataContext as TemporaryDishCalculation;
+                            if (staleDishCalc != null)
+                            {
+                                clearTemporaryDishCalculation(staleDishCalc);
+                            }
+
                             // The result is the longest prefix shared by every match, compared
                             // without regard to case. For example, "Reis mit Huhn" and "Reis mit
                             // Gemüse" give "Reis mit ".
@@ -654,6 +666,11 @@ namespace DorraVex.Screens
                     {
                         searchTextBox.Background =
                                 (Brush)(new BrushConverter().ConvertFrom(redColor));
+                        var unmatchedDishCalc = searchTextBox.DataContext as TemporaryDishCalculation;
+                        if (unmatchedDishCalc != null)
+                        {
+                            clearTemporaryDishCalculation(unmatchedDishCalc);
+                        }
                     }
                 }
                 else
