@@ -223,6 +223,12 @@ namespace DorraVex.Screens {
                     this.showLoadingPopup();
                     BackgroundWorker worker = new BackgroundWorker();
                     worker.DoWork += new DoWorkEventHandler(this.SetDishplanByBackgroundWorker_DoWork);
+                    worker.RunWorkerCompleted += delegate(object completedSender, RunWorkerCompletedEventArgs completedArgs) {
+                        if (completedArgs.Error != null) {
+                            this.hideLoadingPopup();
+                            this.activateHeaderControls();
+                        }
+                    };
                     worker.RunWorkerAsync();
                 }
             }
