@@ -200,10 +200,9 @@ namespace DorraVex.Screens
 
       private void CurrentDayDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
       {
-         if (this.layoutCompleted)
+         if (this.layoutCompleted && this.CurrentDayDatePicker.SelectedDate.HasValue)
          {
-            // The cast expects a date; the handler assumes SelectedDate holds a value when it
-            // fires after setup.
+            // The cast expects a date; a cleared picker is ignored and the current day is kept.
             this.CurrentDay = (DateTime)this.CurrentDayDatePicker.SelectedDate;
             this.loadDishplanAsync();
          }
@@ -234,6 +233,11 @@ namespace DorraVex.Screens
       /// </summary>
       private void PrintCalendarWeekButton_Click(object sender, RoutedEventArgs e)
       {
+         if (this.GeneratedTabControl == null || !this.MainPart.IsAncestorOf(this.GeneratedTabControl))
+         {
+            return;
+         }
+
          VisualPrintDialog Print = new VisualPrintDialog((StackPanel) this.GeneratedTabControl.SelectedContent);
          Print.ShowDialog();
 
