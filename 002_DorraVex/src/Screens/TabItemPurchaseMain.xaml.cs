@@ -146,8 +146,11 @@ namespace DorraVex.Screens
          * ---------------------------------- */
         private void DayFromDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The cast throws if the date is cleared, because SelectedDate is then null.
-            CurrentDayFrom = (DateTime)DayFromDatePicker.SelectedDate;
+            // A cleared picker keeps the last date that was picked.
+            if (DayFromDatePicker.SelectedDate.HasValue)
+            {
+                CurrentDayFrom = (DateTime)DayFromDatePicker.SelectedDate;
+            }
         }
 
 
@@ -156,7 +159,10 @@ namespace DorraVex.Screens
          * ---------------------------------- */
         private void DayUntilDatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
-            CurrentDayUntil = (DateTime)DayUntilDatePicker.SelectedDate;
+            if (DayUntilDatePicker.SelectedDate.HasValue)
+            {
+                CurrentDayUntil = (DateTime)DayUntilDatePicker.SelectedDate;
+            }
 
         }
 
