@@ -680,10 +680,10 @@ namespace DorraVex.Screens
                 this.DynamicCalculationFactorPanel.Visibility = Visibility.Collapsed;
             }
 
-            this.NutrientCarbonHydrateTextBox.Text = article.NutrientCarbonHyrate.ToString();
-            this.NutrientProteinTextBox.Text = article.NutrientProtein.ToString();
-            this.NutrientFatTextBox.Text = article.NutrientFat.ToString();
-            this.KcalTextBox.Text = article.Kcal.ToString();
+            this.NutrientCarbonHydrateTextBox.Text = article.NutrientCarbonHyrate.ToString(CultureInfo.GetCultureInfo("de-DE").NumberFormat);
+            this.NutrientProteinTextBox.Text = article.NutrientProtein.ToString(CultureInfo.GetCultureInfo("de-DE").NumberFormat);
+            this.NutrientFatTextBox.Text = article.NutrientFat.ToString(CultureInfo.GetCultureInfo("de-DE").NumberFormat);
+            this.KcalTextBox.Text = article.Kcal.ToString(CultureInfo.GetCultureInfo("de-DE").NumberFormat);
 
             this.OrderIdTextBox.Text = article.OrderId;
             this.OrderUnitTextBox.Text = article.OrderUnitText;

@@ -1096,8 +1096,8 @@ namespace DorraVex.Screens
             DishCategoryComboBox.SelectedValue = dishCalculation.DishCategory.Id;
             ReleasingUnitComboBox.SelectedValue = dishCalculation.ReleasingUnit.Id;
             ReleasingUnitInformationLabel.Text = dishCalculation.ReleasingUnit.ShortName;
-            PortionSize1TextBox.Text = dishCalculation.PortionSize1.ToString();
-            PortionSize2TextBox.Text = dishCalculation.PortionSize2.ToString();
+            PortionSize1TextBox.Text = dishCalculation.PortionSize1.ToString(CultureInfo.CreateSpecificCulture("de-DE"));
+            PortionSize2TextBox.Text = dishCalculation.PortionSize2.ToString(CultureInfo.CreateSpecificCulture("de-DE"));
             PreparationTextTextBox.Text = dishCalculation.PreparationText.ToString();
             // A stored regeneration text may be null and is shown as empty.
             RegenerationTextTextBox.Text = dishCalculation.RegenerationText != null ? dishCalculation.RegenerationText.ToString() : "";
