@@ -166,6 +166,7 @@ namespace DorraVex.Screens
                     else
                     {
                         MessageBox.Show("Es ist bereits ein Zusatzstoff mit der Bezeichnung '" + changeCriticalSubstance.Name + "' vorhanden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        pm.RollbackTransaction();
                         return;
                     }
                 }
@@ -210,6 +211,7 @@ namespace DorraVex.Screens
                             else
                             {
                                 MessageBox.Show("Es ist bereits ein anderer Zusatzstoff mit der Bezeichnung '" + changeCriticalSubstance.Name + "' vorhanden. Die Änderung könnte nicht durchgeführt werden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                pm.RollbackTransaction();
                                 return;
                             }
                         }

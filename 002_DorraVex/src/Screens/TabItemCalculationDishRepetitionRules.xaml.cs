@@ -217,8 +217,8 @@ namespace DorraVex.Screens
                     else
                     {
                         MessageBox.Show("Die Speise mit der Id '" + dishId + "' konnte nicht gefunden werden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                        // Returning here leaves the transaction begun but neither committed nor
-                        // rolled back.
+                        // The transaction begun above is rolled back before returning.
+                        pm.RollbackTransaction();
                         return;
                     }
                 }

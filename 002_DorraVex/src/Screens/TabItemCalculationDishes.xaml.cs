@@ -415,8 +415,8 @@ namespace DorraVex.Screens
                     {
                         MessageBox.Show("Es ist bereits eine Rezeptur mit der Bezeichnung '" + newDishCalculation.Name + "' vorhanden.",
                             "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        // This return exits inside the try without commit or rollback, so the
-                        // transaction opened above is left as it is.
+                        // The transaction opened above is rolled back before this return.
+                        persistenceManager.RollbackTransaction();
                         return;
                     }
                 }
