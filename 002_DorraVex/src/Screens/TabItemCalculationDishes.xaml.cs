@@ -1345,6 +1345,9 @@ namespace DorraVex.Screens
                         }
                         else
                         {
+                            // The text no longer names the row's article, so the row is emptied.
+                            this.clearTemporaryDishCalculationArticle((TemporaryDishCalculationArticle)searchTextBox.DataContext);
+
                             // Get the first article
                             string toSet = foundArticles.ToArray()[0].Name;
                             // The first match seeds the common prefix, and every other found name
@@ -1400,6 +1403,7 @@ namespace DorraVex.Screens
                     {
                         // Color: not found
                         searchTextBox.Background = (Brush)new BrushConverter().ConvertFrom(searchResultNotFoundColor);
+                        this.clearTemporaryDishCalculationArticle((TemporaryDishCalculationArticle)searchTextBox.DataContext);
                     }
                 }
                 else

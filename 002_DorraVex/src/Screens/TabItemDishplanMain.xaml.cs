@@ -1285,6 +1285,12 @@ namespace DorraVex.Screens
                         }
                         else
                         {
+                            // The text no longer names the slot's dish, so the slot is freed.
+                            if (dishplanMealComponent.DishCalculationId > 0)
+                            {
+                                clearDishplanMealComponent(dishplanMealComponent);
+                            }
+
                             string name = foundDishCalculations.ToArray()[0].Name;
                             int minLenth = name.Length;
                             string shortestName = name;
