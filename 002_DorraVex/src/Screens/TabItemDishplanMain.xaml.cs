@@ -639,6 +639,7 @@ namespace DorraVex.Screens
 
                 BackgroundWorker background = new BackgroundWorker();
                 background.DoWork += new DoWorkEventHandler(SetCopiedDishplanByBackgroundWorker_DoWork);
+                background.RunWorkerCompleted += new RunWorkerCompletedEventHandler(LoadingBackgroundWorker_RunWorkerCompleted);
                 background.RunWorkerAsync();
             }
         }
@@ -654,6 +655,7 @@ namespace DorraVex.Screens
 
                     BackgroundWorker background = new BackgroundWorker();
                     background.DoWork += new DoWorkEventHandler(DeleteDishplanByBackgroundWorker_DoWork);
+                    background.RunWorkerCompleted += new RunWorkerCompletedEventHandler(LoadingBackgroundWorker_RunWorkerCompleted);
                     background.RunWorkerAsync();
                 }
             }
@@ -685,6 +687,10 @@ namespace DorraVex.Screens
             if (!WordExportCalendarWeekButton.IsEnabled)
             {
                 WordExportCalendarWeekButton.IsEnabled = true;
+            }
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -777,7 +783,21 @@ namespace DorraVex.Screens
 
                 BackgroundWorker background = new BackgroundWorker();
                 background.DoWork += new DoWorkEventHandler(SetDishplanByBackgroundWorker_DoWork);
+                background.RunWorkerCompleted += new RunWorkerCompletedEventHandler(LoadingBackgroundWorker_RunWorkerCompleted);
                 background.RunWorkerAsync();
+            }
+        }
+
+        /// <summary>
+        /// A failed load, paste or delete leaves no dispatcher call behind, so the header is
+        /// released here.
+        /// </summary>
+        private void LoadingBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                hideLoadingPopup();
+                activateHeaderControls();
             }
         }
 

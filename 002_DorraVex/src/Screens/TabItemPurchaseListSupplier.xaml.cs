@@ -254,6 +254,14 @@ namespace DorraVex.Screens
 				
 				BackgroundWorker LoaderThreadPurchasingListByBackgroundWorker = new BackgroundWorker();
                 LoaderThreadPurchasingListByBackgroundWorker.DoWork += new DoWorkEventHandler(SetViewByBackgroundWorker_DoWork);
+                LoaderThreadPurchasingListByBackgroundWorker.RunWorkerCompleted += (s, args) =>
+                {
+                    if (args.Error != null)
+                    {
+                        this.hideLoadingPopup();
+                        this.activateHeaderControls();
+                    }
+                };
                 LoaderThreadPurchasingListByBackgroundWorker.RunWorkerAsync();
             }
         }

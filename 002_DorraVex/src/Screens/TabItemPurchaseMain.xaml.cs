@@ -217,6 +217,12 @@ namespace DorraVex.Screens
 
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += new DoWorkEventHandler(SetDishplanByBackgroundWorker_DoWork);
+            worker.RunWorkerCompleted += delegate(object completedSender, RunWorkerCompletedEventArgs completedArgs) {
+                if (completedArgs.Error != null) {
+                    hideLoadingPopup();
+                    activateHeaderControls();
+                }
+            };
             worker.RunWorkerAsync();
         }
 

@@ -165,6 +165,14 @@ namespace DorraVex.Screens.Popups
                 // Laden im Hintergrund per BackgroundWorker
                 BackgroundWorker GetPlan = new BackgroundWorker();
                 GetPlan.DoWork += new DoWorkEventHandler(this.LoadDishplanOverviewByBackgroundWorker_DoWork);
+                GetPlan.RunWorkerCompleted += (s, args) =>
+                {
+                    if (args.Error != null)
+                    {
+                        this.hideLoadingPopup();
+                        this.activateHeaderControls();
+                    }
+                };
                 GetPlan.RunWorkerAsync();
             }
         }
