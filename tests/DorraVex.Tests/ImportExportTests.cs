@@ -138,6 +138,12 @@ namespace DorraVex.Tests
             Assert.Equal("Fehler in Zeile 2.\r\nDie Preisangabe ist nicht korrekt.", message);
             pm.Clear();
             Assert.Equal(1.35f, ((Article)pm.Get(typeof(Article), flour.Id)).Price);
+
+            // with only the price chosen, the rows are still found by their Lebensmittel-ID
+            Import(pm, header, flour.Id + "\tImporttest Mehl" + rest + "1,40\t" + supplier.Id);
+            Assert.True(new ArticleExcelImport(pm, Path.Combine(Path.GetTempPath(), "Importtest.txt"), new HashSet<string>() { "Price" }).importArticles(ref message, true));
+            pm.Clear();
+            Assert.Equal(1.40f, ((Article)pm.Get(typeof(Article), flour.Id)).Price);
             File.Delete(Path.Combine(Path.GetTempPath(), "Importtest.txt"));
         }
 
