@@ -5,7 +5,7 @@ using Xunit;
 namespace DorraVex.Tests
 {
     /// <summary>
-    /// Week navigation of the dish plan (P2, P3) and its print: week 0 and one past the last week
+    /// Week navigation of the dish plan and its print: week 0 and one past the last week
     /// are asked for, and GetCalendarWeek2 normalizes them into the neighbouring year.
     /// </summary>
     public class CalendarWeekTests

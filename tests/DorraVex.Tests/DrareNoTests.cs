@@ -36,7 +36,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void DR1_CurrentInstallationShowsCountsAndLicenseAttributes()
+        public void CurrentInstallationShowsCountsAndLicenseAttributes()
         {
             PersistenceManager pm = TestDatabase.Open();
             Mandator mandator = (Mandator)pm.Get(typeof(Mandator), 1);
@@ -44,7 +44,7 @@ namespace DorraVex.Tests
             VersionData before = ReadVersionData(ActualDbFilename);
 
             // "Aktualisieren" after DorraVex stored another article category
-            ArticleCategory category = new ArticleCategory() { Name = "DR1" };
+            ArticleCategory category = new ArticleCategory() { Name = "Sicherungstest" };
             pm.BeginTransaction();
             pm.Save(category);
             pm.CommitTransaction();
@@ -79,7 +79,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void DR2_BackupArchiveHoldsTheWorkDirectoryFilesAndTheMetaFile()
+        public void BackupArchiveHoldsTheWorkDirectoryFilesAndTheMetaFile()
         {
             TestDatabase.Open();
             File.WriteAllText(LogoFilename, "Logo");
@@ -121,12 +121,12 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void DR3_LoadingShowsTheBackupAndANewerBackupIsRefused()
+        public void LoadingShowsTheBackupAndANewerBackupIsRefused()
         {
             TestDatabase.Open();
             try
             {
-                string backupFilename = CreateBackupFile("Sicherung DR3");
+                string backupFilename = CreateBackupFile("Sicherung zum Laden");
                 VersionData backup = LoadBackupFile(backupFilename);
                 VersionData actual = ReadVersionData(ActualDbFilename);
 
@@ -135,7 +135,7 @@ namespace DorraVex.Tests
                 Assert.Equal(actual.CalculationsCount, backup.CalculationsCount);
                 Assert.Equal(actual.RecordsCount, backup.RecordsCount);
                 Assert.Equal(actual.License, backup.License);
-                Assert.Equal("Sicherung DR3", backup.Comment);
+                Assert.Equal("Sicherung zum Laden", backup.Comment);
                 Assert.Equal(DorraVexVersionManager.GetCurrentBusinessObjectsVersion(), backup.Version);
                 Assert.Matches(@"^\d\d\.\d\d\.\d{4} \d\d:\d\d$", backup.Time);
 
@@ -157,7 +157,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void DR4_RestoreReplacesDatabaseAndLogoAndKeepsTheInstallationsLicense()
+        public void RestoreReplacesDatabaseAndLogoAndKeepsTheInstallationsLicense()
         {
             TestDatabase.Open();
             File.WriteAllText(LogoFilename, "Logo der Sicherung");
@@ -170,7 +170,7 @@ namespace DorraVex.Tests
                 int categoriesCount = sqlceManager.GetCount("ArticleCategory");
                 sqlceManager.Close();
 
-                string backupFilename = CreateBackupFile("Sicherung DR4");
+                string backupFilename = CreateBackupFile("Sicherung zum Wiederherstellen");
                 // after the backup the installation got another logo and a second one
                 File.WriteAllText(LogoFilename, "neues Logo");
                 File.WriteAllText(WorkDirectory + @"\logo2.jpg", "zweites Logo");
@@ -206,7 +206,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void DR4_RestoreOfAnOlderBackupUpdatesTheSchema()
+        public void RestoreOfAnOlderBackupUpdatesTheSchema()
         {
             TestDatabase.Open();
             try

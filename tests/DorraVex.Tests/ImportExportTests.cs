@@ -51,7 +51,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void A6_ArticleExportWritesTheChosenFieldsOfTheCategory()
+        public void ArticleExportWritesTheChosenFieldsOfTheCategory()
         {
             PersistenceManager pm = TestDatabase.Open();
             ArticleCategory category = SaveNew(pm, new ArticleCategory() { Name = "Exporttest" });
@@ -77,7 +77,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void A7_InventoryListMultipliesPriceAndCountedQuantity()
+        public void InventoryListMultipliesPriceAndCountedQuantity()
         {
             PersistenceManager pm = TestDatabase.Open();
             ArticleCategory category = SaveNew(pm, new ArticleCategory() { Name = "Inventurtest" });
@@ -108,7 +108,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void A8_ArticleImportCreatesAndUpdatesAfterTheCheckAndRefusesMistakes()
+        public void ArticleImportCreatesAndUpdatesAfterTheCheckAndRefusesMistakes()
         {
             PersistenceManager pm = TestDatabase.Open();
             ArticleCategory category = SaveNew(pm, new ArticleCategory() { Name = "Importtest" });
@@ -148,7 +148,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void D11_RecipeExportWritesPricesIngredientsAndQuantities()
+        public void RecipeExportWritesPricesIngredientsAndQuantities()
         {
             PersistenceManager pm = TestDatabase.Open();
             ArticleCategory articleCategory = SaveNew(pm, new ArticleCategory() { Name = "Rezeptexporttest" });
@@ -203,7 +203,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void P14_DishPlanExportHasDaysDownAndMealLabelsAcross()
+        public void DishPlanExportHasDaysDownAndMealLabelsAcross()
         {
             PersistenceManager pm = TestDatabase.Open();
             MealType mealType = DishPlanWeek(pm);
@@ -228,7 +228,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void P14_DishPlanTemplateExportFillsThePlaceholdersAndClearsTheRest()
+        public void DishPlanTemplateExportFillsThePlaceholdersAndClearsTheRest()
         {
             PersistenceManager pm = TestDatabase.Open();
             MealType mealType = DishPlanWeek(pm);
@@ -260,7 +260,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void P13_WordExportWritesTheDishPlanAsATable()
+        public void WordExportWritesTheDishPlanAsATable()
         {
             PersistenceManager pm = TestDatabase.Open();
             MealType mealType = DishPlanWeek(pm);
@@ -284,7 +284,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void L3_SupplierOrderFormListsTheOrderArticlesUnderBothAddresses()
+        public void SupplierOrderFormListsTheOrderArticlesUnderBothAddresses()
         {
             PersistenceManager pm = TestDatabase.Open();
             // PropertiesMandator: the own address

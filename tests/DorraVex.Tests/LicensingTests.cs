@@ -17,7 +17,7 @@ namespace DorraVex.Tests
         private const int RELEASE_YEAR = 14;
 
         [Fact]
-        public void K1_ValidateLicenseKeyRefusesMalformedAndForeignKeys()
+        public void ValidateLicenseKeyRefusesMalformedAndForeignKeys()
         {
             // The popup joins the four typed parts with hyphens.
             // '1' is no Base32 character.
@@ -27,7 +27,7 @@ namespace DorraVex.Tests
         }
 
         [Fact]
-        public void K2_TrialGivesThirtyDaysFromTheInstallationAndEndsWhenTheDatesDiffer()
+        public void TrialGivesThirtyDaysFromTheInstallationAndEndsWhenTheDatesDiffer()
         {
             PersistenceManager pm = TestDatabase.Open();
             string dbHashBeforeAccess = pm.DbHashBeforeAccess;
