@@ -347,8 +347,7 @@ namespace DorraVex.ImportExport
 
 			// Starts Excel through its COM class. If Excel is not registered, creating it throws
 			// before the null check below is reached.
-			var convertedApp = new Microsoft.Office.Interop.Excel.Application();
-			Microsoft.Office.Interop.Excel.Application excelApp = (Microsoft.Office.Interop.Excel.Application)convertedApp;
+			Microsoft.Office.Interop.Excel.Application excelApp = new Microsoft.Office.Interop.Excel.Application();
 
 			if (excelApp == null)
 			{
