@@ -217,8 +217,10 @@ namespace DorraVex.Screens
 
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += new DoWorkEventHandler(SetDishplanByBackgroundWorker_DoWork);
-            worker.RunWorkerCompleted += delegate(object completedSender, RunWorkerCompletedEventArgs completedArgs) {
-                if (completedArgs.Error != null) {
+            worker.RunWorkerCompleted += (s, args) =>
+            {
+                if (args.Error != null)
+                {
                     hideLoadingPopup();
                     activateHeaderControls();
                 }
