@@ -372,17 +372,26 @@ namespace Microsoft.Office.Interop.Excel
             return row >= FirstRow && row <= LastRow && column >= FirstColumn && column <= LastColumn;
         }
 
+        // Excel takes a colour as a number (as System.Drawing.ColorTranslator.ToOle gives it); any
+        // other value is refused on its way through COM.
+        private static object colour(object value)
+        {
+            return Convert.ToInt32(value);
+        }
+
         private class RangeFont : Font
         {
+            private object color;
             public object Bold { get; set; }
-            public object Color { get; set; }
+            public object Color { get { return color; } set { color = colour(value); } }
             public object Size { get; set; }
             public object Superscript { get; set; }
         }
 
         private class RangeInterior : Interior
         {
-            public object Color { get; set; }
+            private object color;
+            public object Color { get { return color; } set { color = colour(value); } }
         }
 
         private class RangeCharacters : Characters
@@ -403,8 +412,9 @@ namespace Microsoft.Office.Interop.Excel
         private class RangeBorders : Borders
         {
             private Dictionary<XlBordersIndex, Border> edges = new Dictionary<XlBordersIndex, Border>();
+            private object color;
 
-            public object Color { get; set; }
+            public object Color { get { return color; } set { color = colour(value); } }
 
             [IndexerName("_Default")]
             public Border this[XlBordersIndex Index]

@@ -6,6 +6,7 @@ using DorraVex.ImportExport;
 using DorraVexBusinessObjects.Domain;
 using DorraVexBusinessObjects.Persistence;
 using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
 using static DorraVex.Tests.PersistenceCalculationTests;
 
 namespace DorraVex.Tests
@@ -256,6 +257,29 @@ namespace DorraVex.Tests
             }, lines);
             // the template itself stays as it was
             Assert.Contains("#MEAL-1-MON#", File.ReadAllText(template));
+            File.Delete(template);
+        }
+
+        [Fact]
+        public void TemplateMarksTakeLongTextsInAnyCaseAndNutrientsInGrey()
+        {
+            string template = Path.Combine(Path.GetTempPath(), "Speiseplanvorlage-Marken.txt");
+            File.WriteAllLines(template, new[] { "#meal-1-mon-name# (Montag)\t#MEAL-1-MON#" });
+            DishplanExcelTemplateExport export = new DishplanExcelTemplateExport(null, template, 2031, 10, 0, true);
+            string longName = string.Join(", ", Enumerable.Repeat("Exportplantest Suppe", 20));
+
+            string[] lines = Written("Excel", () =>
+            {
+                Excel.Application excel = new Excel.Application();
+                Excel.Range range = ((Excel.Worksheet)excel.Workbooks.Add(template).Worksheets[1]).UsedRange;
+                // over 255 characters, for a mark written in small letters
+                export.replacePlaceholder("#MEAL-1-MON-NAME#", longName, range);
+                // the nutrient line below the name, in small grey letters
+                export.replaceMeal("#MEAL-1-MON#", "Suppe", "A", "KH:0, EW:0, F:0, kcal:250", range);
+                excel.Visible = true;
+            });
+
+            Assert.Equal(new[] { longName + " (Montag)\t\"Suppe A", "KH:0, EW:0, F:0, kcal:250\"", "" }, lines);
             File.Delete(template);
         }
 

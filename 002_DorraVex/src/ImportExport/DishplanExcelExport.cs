@@ -70,7 +70,7 @@ namespace DorraVex.ImportExport
             cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
             cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
             cell.Font.Bold = true;
-            cell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+            cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
             cell.RowHeight = 35;
             cell.ColumnWidth = 12;
 
@@ -79,7 +79,7 @@ namespace DorraVex.ImportExport
             cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
             cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
             cell.Font.Bold = true;
-            cell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+            cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
             cell.ColumnWidth = 14;
             for (int i = 0; i < MealLabels.Count; i++)
             {
@@ -95,7 +95,7 @@ namespace DorraVex.ImportExport
                 cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                 cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
                 cell.Font.Bold = true;
-                cell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+                cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
                 cell.ColumnWidth = 25;
 
                 MealLabelIndexHashtable.Add(key, rowIndex);
@@ -116,14 +116,14 @@ namespace DorraVex.ImportExport
                     cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                     cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
                     cell.Font.Bold = true;
-                    cell.Interior.Color = System.Drawing.Color.FromArgb(230, 230, 230);
+                    cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(230, 230, 230));
 
                     cell = ((Microsoft.Office.Interop.Excel.Range) worksheet.Cells[indexRow, 2]);
                     cell.Value = date.ToString("dddd");
                     cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                     cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
                     cell.Font.Bold = true;
-                    cell.Interior.Color = System.Drawing.Color.FromArgb(230, 230, 230);
+                    cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(230, 230, 230));
 
 
 
@@ -221,7 +221,7 @@ namespace DorraVex.ImportExport
                     // 30]. When nothing was appended, the length is 0.
                     Microsoft.Office.Interop.Excel.Characters nutrientsRange = cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader);
                     nutrientsRange.Font.Size = 8;
-                    nutrientsRange.Font.Color = System.Drawing.Color.FromArgb(102, 102, 102);
+                    nutrientsRange.Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(102, 102, 102));
 
                 }
 
@@ -255,7 +255,7 @@ namespace DorraVex.ImportExport
             tableRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
             tableRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
             tableRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
-            tableRange.Borders.Color = System.Drawing.Color.Black;
+            tableRange.Borders.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.Black);
 
             double maxRowHeigth = 0;
 
@@ -357,7 +357,7 @@ namespace DorraVex.ImportExport
             cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
             cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
             cell.Font.Bold = true;
-            cell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+            cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
             cell.RowHeight = 35;
             cell.ColumnWidth = 12;
 
@@ -366,7 +366,7 @@ namespace DorraVex.ImportExport
             cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
             cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
             cell.Font.Bold = true;
-            cell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+            cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
             cell.ColumnWidth = 14;
             for (int i = 0; i < MealLabels.Count; i++)
             {
@@ -379,7 +379,7 @@ namespace DorraVex.ImportExport
                 cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                 cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
                 cell.Font.Bold = true;
-                cell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+                cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
                 cell.ColumnWidth = 25;
 
                 MealLabelIndexHashtable.Add(key, rowIndex);
@@ -397,14 +397,14 @@ namespace DorraVex.ImportExport
                     cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                     cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
                     cell.Font.Bold = true;
-                    cell.Interior.Color = System.Drawing.Color.FromArgb(230, 230, 230);
+                    cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(230, 230, 230));
 
                     cell = ((Microsoft.Office.Interop.Excel.Range) worksheet.Cells[indexRow, 2]);
                     cell.Value = date.ToString("dddd");
                     cell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                     cell.VerticalAlignment = Microsoft.Office.Interop.Excel.XlVAlign.xlVAlignCenter;
                     cell.Font.Bold = true;
-                    cell.Interior.Color = System.Drawing.Color.FromArgb(230, 230, 230);
+                    cell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(230, 230, 230));
 
 
 
@@ -521,7 +521,7 @@ namespace DorraVex.ImportExport
                 // Characters call covers no text.
                 int totalCellLength = cell.Value.Length;
                 cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader).Font.Size = 8;
-                cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader).Font.Color = System.Drawing.Color.FromArgb(102, 102, 102);
+                cell.get_Characters(lengthOfHeader + 1, totalCellLength - lengthOfHeader).Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(102, 102, 102));
                 foreach (int[] postNumeralsLocation in postNumerals)
                 {
                     cell.get_Characters(postNumeralsLocation[0], postNumeralsLocation[1]).Font.Superscript = true;
@@ -541,7 +541,7 @@ namespace DorraVex.ImportExport
             tableRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
             tableRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
             tableRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
-            tableRange.Borders.Color = System.Drawing.Color.Black;
+            tableRange.Borders.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.Black);
 
             double maxRowHeigth = 0;
 

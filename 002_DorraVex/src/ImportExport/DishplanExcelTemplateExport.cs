@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DorraVexBusinessObjects.Persistence;
 using DorraVexBusinessObjects.Domain;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -424,9 +425,9 @@ namespace DorraVex.ImportExport
                     int start = realText.Length - NutrientText.Length + 1;
                     int count = NutrientText.Length;
                     currentFind.get_Characters(start, count).Font.Size = 8;
-                    // This sets the grey to RGB 102,102,102. The Interop Font.Color takes this
-                    // value through COM.
-                    currentFind.get_Characters(start, count).Font.Color = System.Drawing.Color.FromArgb(102, 102, 102);
+                    // This sets the grey to RGB 102,102,102, as the number Excel takes for a
+                    // colour.
+                    currentFind.get_Characters(start, count).Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(102, 102, 102));
                 }
                 // Get the next one
                 currentFind = templateRange.FindNext(currentFind);
@@ -464,14 +465,14 @@ namespace DorraVex.ImportExport
 
         /// <summary>
         /// Replaces the marker inside the cell value using .NET string replacement. This keeps the
-        /// text around it, starting from the cell already found.
+        /// text around it, starting from the cell already found. Like the Find, it ignores case.
         /// </summary>
         public void replaceBigPlaceholder(string Placeholder, string RealText, Excel.Range currentFind, Excel.Range templateRange)
         {
             while (currentFind != null)
            {
                   Excel.Range newS = currentFind;
-                  newS.Value = currentFind.Value.Replace(Placeholder, RealText);
+                  newS.Value = Regex.Replace((string)currentFind.Value, Regex.Escape(Placeholder), match => RealText, RegexOptions.IgnoreCase);
                   currentFind = templateRange.FindNext(currentFind);
             };
 

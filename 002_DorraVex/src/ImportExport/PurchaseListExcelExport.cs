@@ -210,7 +210,7 @@ namespace DorraVex.ImportExport
             // leftCell stays pointed at the header row's first column and is reused below as the
             // top-left corner of the bordered table.
             Range connectedCell = xlWorkSheet.get_Range(leftCell, rightCell);
-            connectedCell.Interior.Color = System.Drawing.Color.FromArgb(192, 192, 192);
+            connectedCell.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(192, 192, 192));
             connectedCell.Font.Bold = true;
 
             int posNo = 1;
@@ -253,7 +253,7 @@ namespace DorraVex.ImportExport
 
                 // Setting Borders.Color applies to every border of the range, including the inner
                 // lines, while only the four outer edges were given a continuous line style above.
-                lastConnectedCell.Borders.Color = System.Drawing.Color.Black;
+                lastConnectedCell.Borders.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.Black);
             
 
             // The workbook is left open and unsaved in a visible Excel window for the user to
