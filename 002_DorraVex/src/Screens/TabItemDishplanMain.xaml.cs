@@ -790,7 +790,7 @@ namespace DorraVex.Screens
 
         /// <summary>
         /// A failed load, paste or delete leaves no dispatcher call behind, so the header is
-        /// released here.
+        /// released and the error reported here.
         /// </summary>
         private void LoadingBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -798,6 +798,7 @@ namespace DorraVex.Screens
             {
                 hideLoadingPopup();
                 activateHeaderControls();
+                MessageBox.Show(e.Error.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -940,27 +941,35 @@ namespace DorraVex.Screens
             ICollection<Meal> meals = pm.GetMealMasterDataManager().GetMealsByTimespan(startDate, endDate, mealType);
 
             // Every component is deleted and flushed before its meal, so no component is left
-            // pointing at a deleted meal. There is no rollback path here, so an exception leaves
-            // the transaction open and the header controls stay disabled.
+            // pointing at a deleted meal. On an error the transaction is rolled back, as in the
+            // save, and the completion handler reports it.
             pm.BeginTransaction();
-            int anzahl = meals.Count;
-            for (int i = 0; i < anzahl; i++)
+            try
             {
-                Meal m = meals.ElementAt(i);
-
-                if (m.MealComponentsList != null)
+                int anzahl = meals.Count;
+                for (int i = 0; i < anzahl; i++)
                 {
-                    int anzahlMCs = m.MealComponentsList.Count;
-                    for (int j = 0; j < anzahlMCs; j++)
+                    Meal m = meals.ElementAt(i);
+
+                    if (m.MealComponentsList != null)
                     {
-                        pm.Delete(m.MealComponentsList.ElementAt(j));
-                        pm.Flush();
+                        int anzahlMCs = m.MealComponentsList.Count;
+                        for (int j = 0; j < anzahlMCs; j++)
+                        {
+                            pm.Delete(m.MealComponentsList.ElementAt(j));
+                            pm.Flush();
+                        }
                     }
+                    pm.Delete(m);
+                    pm.Flush();
                 }
-                pm.Delete(m);
-                pm.Flush();
+                pm.CommitTransaction();
             }
-            pm.CommitTransaction();
+            catch (Exception)
+            {
+                pm.RollbackTransaction();
+                throw;
+            }
             // The week is read again after the commit, so the rebuilt grid shows only the empty
             // slots and the label defaults.
             meals = pm.GetMealMasterDataManager().GetMealsByTimespan(startDate, endDate, mealType);

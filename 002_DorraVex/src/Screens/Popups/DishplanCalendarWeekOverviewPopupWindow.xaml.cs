@@ -171,6 +171,7 @@ namespace DorraVex.Screens.Popups
                     {
                         this.hideLoadingPopup();
                         this.activateHeaderControls();
+                        MessageBox.Show(this, args.Error.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 };
                 GetPlan.RunWorkerAsync();
@@ -198,7 +199,7 @@ namespace DorraVex.Screens.Popups
             PersistenceManager persistenceManager = ((DorraVexApplication)(Application.Current)).PersistenceManager;
             MealMasterDataManager mealDataManager = persistenceManager.GetMealMasterDataManager();
             // If no meal type with CurrentMealTypeId exists, mealType is null and the load fails
-            // further down. No exception handler is attached to the worker.
+            // further down; the worker's completion handler reports it.
             MealType mealType = (MealType)persistenceManager.Get(typeof(MealType), CurrentMealTypeId);
 
             DateTime startDate = this.getInitialDishplanDate(CurrentWeek.Week, CurrentWeek.Year);
