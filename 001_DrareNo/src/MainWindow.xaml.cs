@@ -111,11 +111,22 @@ namespace DrareNo
                 // previous value. The info panel is still shown.
                 if (File.Exists(backupFileName))
                 {
-                    loadBackupFile(backupFileName);
-                    // Set once loadBackupFile returns, even when writeBackupVersionDataToUI only
-                    // showed a warning. This flag is what lets activateControls enable the restore
-                    // button.
-                    _backupVersionHasLoaded = true;
+                    try
+                    {
+                        loadBackupFile(backupFileName);
+                        // Set once loadBackupFile returns, even when writeBackupVersionDataToUI only
+                        // showed a warning. This flag is what lets activateControls enable the restore
+                        // button.
+                        _backupVersionHasLoaded = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        // The file could not be unpacked; what lies in the recovery folder now is
+                        // incomplete, so there is nothing to restore from.
+                        log.Error(ex);
+                        _backupVersionHasLoaded = false;
+                        MessageBox.Show("Die CenaDaten-Datei konnte nicht geöffnet werden.", "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
                 }
 
                 showBackupInformation();
